@@ -14,8 +14,8 @@ public sealed class TextToFlowDirectionConverter : IValueConverter
     public static FlowDirection For(string? text, FlowDirection fallback = FlowDirection.LeftToRight) =>
         TextDirection.Detect(text) switch
         {
-            TextDir.Rtl => FlowDirection.RightToLeft,
-            TextDir.Ltr => FlowDirection.LeftToRight,
+            TextDir.RightToLeft => FlowDirection.RightToLeft,
+            TextDir.LeftToRight => FlowDirection.LeftToRight,
             _ => fallback
         };
 

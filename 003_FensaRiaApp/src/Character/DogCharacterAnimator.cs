@@ -144,7 +144,7 @@ public sealed partial class DogCharacterAnimator : ICharacterAnimator, IOrientab
 		_nextSit = Now + 5 + Random.Shared.NextDouble() * 8;
 	}
 
-	public void Face(Facing facing) => _side = facing == Facing.Left ? 1 : -1;
+	public void Face(Facing facing) => _side = facing == Facing.Right ? 1 : -1;
 	public void SetUpright(bool upright) => _upright = upright;
 	internal void ForceSit() => _sitting = true;
 	public void SetRunning(bool running) => _running = running;

@@ -209,6 +209,22 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
 
     private double Now => _clock.Elapsed.TotalSeconds;
 
+    /// <summary>
+    /// Renders one settled frame for the snapshot harness: the state and its clip moved to
+    /// <paramref name="secondsIntoState"/>, the blend finished, and the eased facing and
+    /// all-fours stance stepped until they have arrived.
+    /// </summary>
+    internal void RenderSettled(double secondsIntoState = 1)
+    {
+        _stateStart = _clipStart = Now - secondsIntoState;
+        _blendStart = double.NegativeInfinity;
+        for (int i = 0; i < 40; i++)
+        {
+            _lastFrame = Now - 0.1;
+            UpdateFrame(force: true);
+        }
+    }
+
     private void OnRendering(object? sender, EventArgs e)
     {
         if (!_host.IsVisible)
