@@ -499,7 +499,7 @@ public sealed partial class DogCharacterAnimator : ICharacterAnimator, IOrientab
 					Tilt(_f2[0], MathF.Sin(t * 3.1f) * 14 * up);
 					Tilt(_f2[1], MathF.Sin(t * 3.1f + 2f) * 14 * up);
 					break;
-				case CharacterState.Speaking:
+				case CharacterState.Talking:
 					Turn(_head, 0, 16 * up * MathF.Min(1, tState * 3));
 					Tilt(_head, 6 * up);
 					break;

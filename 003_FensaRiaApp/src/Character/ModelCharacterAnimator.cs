@@ -671,7 +671,7 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
                 Nod(0.35f);
                 break;
 
-            case CharacterState.Answering:
+            case CharacterState.Talking:
                 if (!authored)
                 {
                     var a = Math.Min(1f, tState * 4f);
@@ -711,7 +711,7 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
         // answering, slow and deep while asleep.
         var (rate, amount) = State switch
         {
-            CharacterState.Walking or CharacterState.Answering => (3.2f, 0.012f),
+            CharacterState.Walking or CharacterState.Talking => (3.2f, 0.012f),
             CharacterState.Sleeping => (1.1f, 0.022f),
             _ => (1.9f, 0.014f),
         };
