@@ -53,7 +53,7 @@ public sealed class ClaudeResponder : IAssistantResponder, IDisposable
         // With no visible user message, or text whose direction can't be detected, the reply is
         // treated as Hebrew.
         var isHebrew = TextDirection.DetectOr(history.LastOrDefault(m => m.Role == ChatRole.User && !m.IsHidden)?.Text,
-                           TextDir.Rtl) == TextDir.Rtl;
+                           TextDir.RightToLeft) == TextDir.RightToLeft;
         // An empty conversation yields nothing. It returns before the key is checked, so a missing
         // key raises no error here.
         if (turns.Count == 0) yield break;
@@ -188,7 +188,7 @@ public sealed class ClaudeResponder : IAssistantResponder, IDisposable
         // becomes a Wait step. This way a screen turn always ends with a step.
         if (step != null) yield return new StepProposed(step);
         else if (hasCurrentScreen && payloadError != null)
-            yield return new StepProposed(new GuideStep(text.ToString(), StepAction.Wait));
+            yield return new StepProposed(new GuideStep(text.ToString(), StepAction.Wait, null, null, null));
     }
 
     /// <summary>
@@ -312,7 +312,7 @@ public sealed class ClaudeResponder : IAssistantResponder, IDisposable
                 Source = new BetaBase64ImageSource
                 {
                     Data = Convert.ToBase64String(screen.Png),
-                    MediaType = MediaType.ImagePNG,
+                    MediaType = MediaType.ImagePng,
                 }
             },
             new BetaTextBlockParam { Text = screen.Describe() + "\nUser: " + t.Text }
@@ -485,9 +485,9 @@ public sealed class ClaudeResponder : IAssistantResponder, IDisposable
         return _client;
     }
 
-    /// <summary>A client for the public Anthropic API with the given key.</summary>
+    /// <summary>A client for the public Anthropic API with the given key; FENSARIA_API_URL, when set, replaces its address.</summary>
     internal static AnthropicClient CreateClient(string apiKey) =>
-        new() { ApiKey = apiKey, BaseUrl = ApiBaseUrl };
+        new() { ApiKey = apiKey, BaseUrl = Environment.GetEnvironmentVariable("FENSARIA_API_URL") ?? ApiBaseUrl };
 
     private static async IAsyncEnumerable<T> Wrap<T>(IAsyncEnumerable<T> source, bool hebrew)
     {
