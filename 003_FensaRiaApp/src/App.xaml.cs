@@ -42,7 +42,7 @@ public partial class App : Application
 
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FensaRia");
         _settings = new SettingsService(new JsonSettingsStore(Path.Combine(folder, "settings.json")));
-        _keys = new FileApiKeyStore(folder);
+        _keys = new FileApiKeyStore(Path.Combine(folder, "apikey.txt"));
         ModelCharacterAnimator.Quality = _settings.Current.Graphics;
 
         if (args is ["--snapshot", var name, var output, var state, .. var pose])
