@@ -18,6 +18,7 @@ public static class ProgressPrompt
 			ProgressSignal.ClickedTarget => "המשתמש לחץ על הפקד המסומן.",
 			ProgressSignal.ForegroundChanged => "חלון אחר עלה לחזית.",
 			ProgressSignal.WindowTitleChanged => "החלון עבר לדף אחר.",
+			ProgressSignal.WindowMoved => "החלון זז.",
 			_ => "התוכנה ביצעה את הפעולה של הצעד בשביל המשתמש."
 		};
 		// With no hint the sentence is left out entirely rather than sent with empty quotes.
@@ -39,6 +40,7 @@ public static class ProgressPrompt
 			ProgressSignal.ClickedTarget => "The user clicked the highlighted control.",
 			ProgressSignal.ForegroundChanged => "A different window came to the front.",
 			ProgressSignal.WindowTitleChanged => "The window changed to another page.",
+			ProgressSignal.WindowMoved => "The window moved.",
 			_ => "The app performed the step's action for the user."
 		};
 		var expectation = string.IsNullOrWhiteSpace(nextHint) ? "" : $" You expected: \"{nextHint}\".";

@@ -129,10 +129,10 @@ public static class UiElementFilter
                 space = sb.Length > 0;
                 continue;
             }
-            if (space) { sb.Append(' '); space = false; }
-            sb.Append(c);
             // The ellipsis follows the 80th character, so a capped name is 81 characters long.
             if (sb.Length >= MaxNameLength) { sb.Append('…'); break; }
+            if (space) { sb.Append(' '); space = false; }
+            sb.Append(c);
         }
         return sb.ToString();
     }
