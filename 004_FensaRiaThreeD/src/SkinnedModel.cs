@@ -170,7 +170,7 @@ public sealed class SkinnedModel
         return new KeyTrack<T>(
             raw.Select(k => k.Item1).ToArray(),
             raw.Select(k => k.Item2).ToArray(),
-            step: sampler.InterpolationMode == AnimationInterpolationMode.STEP);
+            Step: sampler.InterpolationMode == AnimationInterpolationMode.STEP);
     }
 
     /// <summary>
