@@ -327,7 +327,9 @@ public static partial class DogRig
         Parallel.For(0, positions.Length, i =>
         {
             var p = positions[i];
-            var ear = bones.Find(b => b.Name is EarL or EarR && Math.Sign(b.Side) == Math.Sign(p.X));
+            // An ear claims the points on its side near it and above its root.
+            var ear = bones.Find(b => b.Name is EarL or EarR && Math.Sign(b.Side) == Math.Sign(p.X)
+                && p.Y > b.Start.Y && DistanceToSegment(p, b.Start, b.End) < 0.1f * length);
 
             float? fallbackSource = null;
             var fallbackRank = -1;
@@ -355,7 +357,7 @@ public static partial class DogRig
                     float distance;
                     if (b.Zone == Zone.Leg)
                     {
-                        if (p.Z > tailStart.Z || b.Parent == Root)
+                        if (p.Z < tailStart.Z || b.Parent == Root)
                             continue;
 
                         rank = 2;
@@ -387,7 +389,7 @@ public static partial class DogRig
 
                     // Ties (and near-ties between overlapping legs) keep the earlier chain
                     // member, which is the parent by construction.
-                    if (rank < fallbackRank || (rank == fallbackRank && distance >= fallbackSource!.Value))
+                    if (distance >= (fallbackSource ?? float.PositiveInfinity))
                         continue;
 
                     fallback = j;
@@ -410,7 +412,7 @@ public static partial class DogRig
             }
             else
             {
-                var parent = bones.Find(x => x.Name == second.Parent)!;
+                var parent = bones.Find(x => x.Name == second.Parent) ?? second;
                 secondDistance = MathF.Min(DistanceToSegment(p, second.Start, second.End),
                                            DistanceToSegment(p, parent.Start, parent.End));
             }
@@ -426,15 +428,15 @@ public static partial class DogRig
                 (firstDistance, secondSource) = (secondDistance, firstDistance);
             }
 
-            var final = Vector4.Zero;
+            var final = Vector4.UnitX;
             // This blend only applies while the second bone is at most blend farther than the
-            // first.
+            // first; otherwise the first bone takes everything.
             if (blend > 0 && float.IsFinite(secondSource) && secondSource <= firstDistance + blend)
             {
                 // df runs from 0 to 1 across a band of 2 * blend. With equal distances df = 0.5.
                 // When the second bone is farther by the full blend, df = 0 and the first bone
                 // takes everything.
-                var df = Math.Clamp((secondSource - firstDistance + blend) / (2 * blend), 0f, 1f);
+                var df = Math.Clamp((firstDistance - secondSource + blend) / (2 * blend), 0f, 1f);
                 final = new Vector4(1 - df, df, 0, 0);
             }
 
