@@ -24,6 +24,7 @@ public class CharacterManifestTests
         Assert.False(manifest.IsSprite);
         Assert.Equal("puppy.glb", manifest.Source);
         Assert.True(manifest.Width > 0 && manifest.Height > 0);
+        Assert.True(FensaRia.ThreeD.DogRig.Load(Path.Combine(pack, manifest.Source)).FindNode("Head") >= 0);
     }
 
     [Theory]
