@@ -209,6 +209,22 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
 
     private double Now => _clock.Elapsed.TotalSeconds;
 
+    /// <summary>
+    /// Renders one settled frame for the snapshot harness: the state and its clip moved to
+    /// <paramref name="secondsIntoState"/>, the blend finished, and the eased facing and
+    /// all-fours stance stepped until they have arrived.
+    /// </summary>
+    internal void RenderSettled(double secondsIntoState = 1)
+    {
+        _stateStart = _clipStart = Now - secondsIntoState;
+        _blendStart = double.NegativeInfinity;
+        for (int i = 0; i < 40; i++)
+        {
+            _lastFrame = Now - 0.1;
+            UpdateFrame(force: true);
+        }
+    }
+
     private void OnRendering(object? sender, EventArgs e)
     {
         if (!_host.IsVisible)
@@ -671,7 +687,7 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
                 Nod(0.35f);
                 break;
 
-            case CharacterState.Answering:
+            case CharacterState.Talking:
                 if (!authored)
                 {
                     var a = Math.Min(1f, tState * 4f);
@@ -711,7 +727,7 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
         // answering, slow and deep while asleep.
         var (rate, amount) = State switch
         {
-            CharacterState.Walking or CharacterState.Answering => (3.2f, 0.012f),
+            CharacterState.Walking or CharacterState.Talking => (3.2f, 0.012f),
             CharacterState.Sleeping => (1.1f, 0.022f),
             _ => (1.9f, 0.014f),
         };
