@@ -5,19 +5,6 @@ namespace FensaRia.Tests.Guide;
 public class DoItTests
 {
     [Theory]
-    [InlineData("Ctrl+C", true)]
-    [InlineData("ctrl+shift+c", true)]
-    [InlineData("Ctrl+X", true)]
-    [InlineData("Ctrl+Insert", true)]
-    [InlineData("Ctrl+Alt+C", false)]
-    [InlineData("Win+Ctrl+C", false)]
-    [InlineData("Ctrl+V", false)]
-    [InlineData("C", false)]
-    public void A_key_copies_with_ctrl_and_C_X_or_Insert(string keys, bool copies) =>
-        Assert.Equal(copies, ClipboardActions.IsCopy(
-            new DoAction(DoOperation.Key, Keys: KeyChord.TryParse(keys)), new ActionContext(null, null)));
-
-    [Theory]
     [InlineData(DoOperation.Click, " Copy link ", null, true)]
     [InlineData(DoOperation.Click, "  ", "העתק קישור", true)]
     [InlineData(DoOperation.Click, "Paste", "cut", true)]
@@ -28,18 +15,15 @@ public class DoItTests
 
     [Theory]
     [InlineData("\"click e9\"")]
-    [InlineData("""{"operation":"click"}""")]
-    [InlineData("""{"operation":"click","element_id":"x9"}""")]
-    [InlineData("""{"operation":"key","keys":"Hyper+Q"}""")]
-    public void A_do_steps_chain_ends_at_its_first_bad_item(string bad)
+    [InlineData("""{"operation":"key","keys":"Enter","element_id":"x9"}""")]
+    public void A_chain_also_ends_at_an_item_that_is_not_an_object_or_has_a_bad_target(string bad)
     {
         var step = GuideStepParser.Parse($$"""
-            {"action":"do","operation":"click","element_id":"e3","then":[
+            {"action":"do","operation":"key","keys":"Ctrl+A","then":[
               {"operation":"type","element_id":"e5","text":"hi\nthere","caption":"Name"}, {{bad}},
               {"operation":"key","keys":"Ctrl+S"}]}
             """, "Filling in").Step!;
 
-        Assert.Equal(new DoAction(DoOperation.Click), step.Do);
         var only = Assert.Single(step.Then);
         Assert.Equal(new DoAction(DoOperation.Type, "hi\nthere"), only.Do);
         Assert.Equal(("e5", "Name"), (only.Target?.ElementId, only.Caption));

@@ -13,7 +13,7 @@ public sealed record DesktopWindow(nint Handle, string Title, string? Process, P
 public static class DesktopWindows
 {
     private const int GwlExStyle = -20;
-    private const long WsExTransparent = 0x20;
+    private const int WsExTransparent = 0x20;
     private const int DwmwaCloaked = 14;
 
     public static nint Foreground() => GetForegroundWindow();
@@ -43,7 +43,7 @@ public static class DesktopWindows
             {
                 var title = Title(h);
                 return new DesktopWindow(h, title, ProcessName(h), WindowInterop.GetBounds(h),
-                    title.Length > 0 && (GetWindowLongPtr(h, GwlExStyle) & WsExTransparent) == 0);
+                    title.Length > 0 && (GetWindowLong(h, GwlExStyle) & WsExTransparent) == 0);
             })
             .ToList();
     }
@@ -95,8 +95,8 @@ public static class DesktopWindows
     [DllImport("user32.dll")]
     private static extern bool IsIconic(nint hwnd);
 
-    [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
-    private static extern long GetWindowLongPtr(nint hwnd, int index);
+    [DllImport("user32.dll", EntryPoint = "GetWindowLongW")]
+    private static extern int GetWindowLong(nint hwnd, int index);
 
     [DllImport("dwmapi.dll")]
     private static extern int DwmGetWindowAttribute(nint hwnd, int attribute, out int value, int size);
