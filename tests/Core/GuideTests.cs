@@ -62,6 +62,7 @@ public class GuideTests
         Assert.False(t.ShouldContinue(ProgressSignal.ClickedTarget));
         Assert.True(t.ShouldContinue(ProgressSignal.ForegroundChanged));
         Assert.True(t.ShouldContinue(ProgressSignal.WindowMoved));
+        Assert.True(t.ShouldContinue(ProgressSignal.ActionPerformed));   // a performed key step
     }
 
     [Fact]

@@ -83,14 +83,15 @@ public sealed class GuideTracker
 			|| (signal == ProgressSignal.WindowTitleChanged && (IsStuck || AsksUser)))
 			return false;
 
-		// Every signal counts while Pointing; only window-level signals count while Waiting, so a
+		// Every signal counts while Pointing; only window-level signals and the app's own action count while Waiting, so a
 		// stray click can't advance a step that has no target.
 		bool progress =
 			// While a target is shown, any activity means the user acted.
 			Status == GuideStatus.Pointing
-			// While waiting there is no target to click - only the window moving on counts.
+			// While waiting there is no target to click - only the window moving on, or the app
+			// having performed the step (a key needs no target), counts.
 			|| (Status == GuideStatus.Waiting && signal is ProgressSignal.ForegroundChanged
-				or ProgressSignal.WindowTitleChanged or ProgressSignal.WindowMoved);
+				or ProgressSignal.WindowTitleChanged or ProgressSignal.WindowMoved or ProgressSignal.ActionPerformed);
 
 		// Counted only on progress, so AutoSteps reaching MaxAutoSteps stops further automatic
 		// turns until the user writes.
