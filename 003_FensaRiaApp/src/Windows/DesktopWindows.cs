@@ -43,7 +43,7 @@ public static class DesktopWindows
             {
                 var title = Title(h);
                 return new DesktopWindow(h, title, ProcessName(h), WindowInterop.GetBounds(h),
-                    title.Length > 0 && (GetWindowLong(h, GwlExStyle) & WsExTransparent) == 0);
+                    title.Length > 0 && (WindowInterop.GetWindowLong(h, GwlExStyle) & WsExTransparent) == 0);
             })
             .ToList();
     }
@@ -94,9 +94,6 @@ public static class DesktopWindows
 
     [DllImport("user32.dll")]
     private static extern bool IsIconic(nint hwnd);
-
-    [DllImport("user32.dll", EntryPoint = "GetWindowLongW")]
-    private static extern int GetWindowLong(nint hwnd, int index);
 
     [DllImport("dwmapi.dll")]
     private static extern int DwmGetWindowAttribute(nint hwnd, int attribute, out int value, int size);

@@ -58,7 +58,7 @@ public static class WindowInterop
     private struct POINT { public int X, Y; }
 
     [DllImport("user32.dll", EntryPoint = "GetWindowLongW")]
-    private static extern int GetWindowLong(nint hwnd, int index);
+    internal static extern int GetWindowLong(nint hwnd, int index);
 
     [DllImport("user32.dll", EntryPoint = "SetWindowLongW")]
     private static extern int SetWindowLong(nint hwnd, int index, int value);
