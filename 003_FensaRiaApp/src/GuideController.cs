@@ -38,6 +38,7 @@ public sealed class GuideController
     private string _watchedTitle = "";
     private PixelRect _watchedBounds;
     private bool _buttonDown;
+    private int _steps;
 
     public GuideController(ChatSession session, SettingsService settings, CharacterWindow character)
     {
@@ -164,6 +165,7 @@ public sealed class GuideController
     private void OnStep(GuideStep step)
     {
         var target = Resolve(step.Target);
+        _steps++;
         _tracker.OnStep(step, target?.Bounds);
         if (target is not null && step.Action is StepAction.Point or StepAction.Do)
         {
@@ -212,6 +214,8 @@ public sealed class GuideController
                     // No look in between: the chain is resolved against the look that proposed it.
                     var at = Resolve(next.Target);
                     if (next.Target is not null && at is null) break;
+                    AvoidArea = at?.Bounds;
+                    StateChanged?.Invoke();
                     _session.Status = next.Caption;
                     copied = await ActAsync(next.Do, at, ct) ?? copied;
                 }
@@ -219,7 +223,14 @@ public sealed class GuideController
             finally
             {
                 _session.Status = null;
-                bubble?.ShowNextToCharacter();
+                // Shown without taking activation, so a menu the action opened stays open.
+                if (bubble is not null)
+                {
+                    bubble.ShowActivated = false;
+                    bubble.Show();
+                    bubble.ShowActivated = true;
+                    bubble.Reposition();
+                }
             }
         }
         catch (OperationCanceledException)
@@ -298,8 +309,12 @@ public sealed class GuideController
     private async Task ContinueAsync(ProgressSignal signal, string? copied = null)
     {
         var hint = _tracker.CurrentStep?.NextHint;
+        var steps = _steps;
         if (_tracker.ShouldContinue(signal))
         {
+            // The step is done, so its Do-it button goes.
+            _pending = null;
+            StateChanged?.Invoke();
             var ct = _cts.Token;
             _watch.Stop();
             try
@@ -314,7 +329,8 @@ public sealed class GuideController
             {
             }
         }
-        if (_tracker.IsActive) StartWatching();
+        // A step that arrived meanwhile has set the watcher itself (a step being performed stops it).
+        if (_tracker.IsActive && steps == _steps) StartWatching();
     }
 
     private void CancelPending()

@@ -57,7 +57,7 @@ public static class UiAutomation
         var info = element.Cached;
         var r = info.BoundingRectangle;
         if (!r.IsEmpty)
-            found.Add(new RawUiElement(info.ControlType.ProgrammaticName.Replace("ControlType.", ""),
+            found.Add(new RawUiElement(info.ControlType?.ProgrammaticName.Replace("ControlType.", "") ?? "Custom",
                 info.Name, info.AutomationId,
                 new PixelRect((int)Math.Round(r.X), (int)Math.Round(r.Y), (int)Math.Round(r.Width), (int)Math.Round(r.Height)),
                 info.IsOffscreen, info.IsEnabled, depth, source));
