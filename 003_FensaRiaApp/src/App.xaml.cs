@@ -85,14 +85,14 @@ public partial class App : Application
         }
     }
 
-    /// <summary>The saved character, or the puppy when it has gone missing or is rejected.</summary>
+    /// <summary>The saved character, or the puppy when it has gone missing, is rejected or fails to load.</summary>
     private static CharacterPack LoadCharacter(string name)
     {
         try
         {
             return CharacterPack.LoadByName(name);
         }
-        catch (CharacterManifestException ex) when (name != AppSettings.DefaultCharacter)
+        catch (Exception ex) when (name != AppSettings.DefaultCharacter)
         {
             DevTrace.Write($"character '{name}' not loaded: {ex.Message}");
             return CharacterPack.LoadByName(AppSettings.DefaultCharacter);

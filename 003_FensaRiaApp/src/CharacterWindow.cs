@@ -580,4 +580,14 @@ public partial class CharacterWindow : Window
         if (bounds.X <= -30000) return; // minimised-window sentinel; do not persist
         _settings.Update(s => s with { CharacterX = bounds.X, CharacterY = bounds.Y });
     }
+
+    protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+    {
+        // Closing (Alt+F4) only hides the character, as the tray does, unless the app is quitting;
+        // the tray brings it back.
+        if (App.IsQuitting)
+            return;
+        e.Cancel = true;
+        ToggleVisibility();
+    }
 }

@@ -76,4 +76,7 @@ public partial class SettingsWindow : Window
         });
         Close();
     }
+
+    /// <summary>Cancel and Esc close the window without saving (it is not shown as a dialog).</summary>
+    private void OnCancelClick(object sender, RoutedEventArgs e) => Close();
 }
