@@ -26,14 +26,17 @@ public sealed class ConversationBuilderTests
     {
         var old = ChatStubTests.Screen("File");
         var now = ChatStubTests.Screen("Edit");
-        var turns = ConversationBuilder.Build(
+        List<ChatMessage> messages =
         [
             new(ChatRole.User, "one") { Screen = old },
             new(ChatRole.Assistant, "two"),
             new(ChatRole.User, "three") { Screen = now },
-        ], 24);
+        ];
 
-        Assert.Equal([null, null, now], turns.Select(t => t.Screen));
+        Assert.Equal([null, null, now], ConversationBuilder.Build(messages, 24).Select(t => t.Screen));
+        // A question asked with the eye off, after one that got no answer, carries no look.
+        messages.Add(new(ChatRole.User, "four"));
+        Assert.Null(ConversationBuilder.Build(messages, 24)[^1].Screen);
     }
 
     [Theory]

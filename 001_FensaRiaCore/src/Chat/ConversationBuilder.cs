@@ -10,7 +10,8 @@ public sealed record Turn(TurnRole Role, string Text, ScreenContext? Screen);
 /// <summary>Turns the chat lines into the turns a request carries.</summary>
 public static class ConversationBuilder
 {
-    /// <summary>Activity lines are left out and hidden messages kept; neighbours of one role merge;
+    /// <summary>Activity lines are left out and hidden messages kept; neighbours of one role merge
+    /// (a merged turn keeps the newest message's screen, or none);
     /// only the newest user turn keeps its screen; the last <paramref name="maxTurns"/> turns,
     /// starting with a user turn.</summary>
     public static IReadOnlyList<Turn> Build(IReadOnlyList<ChatMessage> messages, int maxTurns)
@@ -21,7 +22,7 @@ public static class ConversationBuilder
             if (m.Role == ChatRole.Activity) continue;
             var role = m.Role == ChatRole.User ? TurnRole.User : TurnRole.Assistant;
             if (turns.Count > 0 && turns[^1].Role == role)
-                turns[^1] = new Turn(role, turns[^1].Text + "\n\n" + m.Text, m.Screen ?? turns[^1].Screen);
+                turns[^1] = new Turn(role, turns[^1].Text + "\n\n" + m.Text, m.Screen);
             else
                 turns.Add(new Turn(role, m.Text, m.Screen));
         }
