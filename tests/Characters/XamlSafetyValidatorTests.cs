@@ -10,7 +10,7 @@ public class XamlSafetyValidatorTests
         """;
 
     [Fact]
-    public void PlainShapesAndStoryboardsPass()
+    public void Plain_shapes_and_storyboards_pass()
     {
         var xaml = Open + """
              xmlns:mc="http://schemas.openxmlformats.org/markup-compatibility/2006"
@@ -47,8 +47,13 @@ public class XamlSafetyValidatorTests
     [InlineData("""><Image Source="pack://application:,,,/a.png" />""", "pack://")]
     [InlineData("""><Image Source="art/../../a.png" />""", "art/../../a.png")]
     [InlineData("""><Image><Image.Source>file:///c:/a.png</Image.Source></Image>""", "file:///c:/a.png")]
+    [InlineData("""><Image Source="C:\Users\Public\My Pictures\a.png" />""", "My Pictures")]
+    [InlineData("""><Image Source="file:///C:/My Pictures/a.png" />""", "file:///C:/My Pictures/a.png")]
+    [InlineData("""><Image Source="{}file:///C:/x.png" />""", "file:///C:/x.png")]
+    [InlineData("""><Image Source="{}../other/x.png" />""", "../other/x.png")]
+    [InlineData("""><Canvas.Background><ImageBrush ImageSource="{Binding Source='file:///C:/x.png'}" /></Canvas.Background>""", "file:///C:/x.png")]
     [InlineData("""><Canvas>""", "XML")]
-    public void EachDangerIsFlagged(string rest, string named)
+    public void Each_danger_is_flagged(string rest, string named)
     {
         var problems = XamlSafetyValidator.Validate(Open + " " + rest + "</Canvas>");
 

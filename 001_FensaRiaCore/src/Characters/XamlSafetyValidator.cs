@@ -27,8 +27,12 @@ public static class XamlSafetyValidator
 
     static readonly string[] Providers = ["ObjectDataProvider", "XmlDataProvider"];
 
-    /// <summary>A scheme or drive ("http:", "file:", "pack:", "C:") or a rooted path, as one word.</summary>
-    static readonly Regex Absolute = new(@"^([A-Za-z][A-Za-z0-9+.\-]*:|[\\/])\S*$");
+    /// <summary>A rooted path, or a scheme or drive ("http:", "file:", "pack:", "C:") followed by a
+    /// slash or alone as one word.</summary>
+    static readonly Regex Absolute = new(@"^([\\/]|[A-Za-z][A-Za-z0-9+.\-]*:([\\/]|\S*$))");
+
+    /// <summary>A quoted value, or a named one, inside a markup extension.</summary>
+    static readonly Regex ExtensionValue = new(@"(['""])(.*?)\1|=\s*([^,'""{}]+)");
 
     /// <summary>A ".." path segment.</summary>
     static readonly Regex Climbing = new(@"(^|[\\/])\.\.([\\/]|$)");
@@ -76,6 +80,15 @@ public static class XamlSafetyValidator
     static void CheckUri(string value, List<string> problems)
     {
         value = value.Trim();
+        // "{}" escapes a value that starts with a brace; any other brace opens a markup extension.
+        if (value.StartsWith("{}"))
+            value = value[2..].Trim();
+        else if (value.StartsWith('{'))
+        {
+            foreach (Match match in ExtensionValue.Matches(value))
+                CheckUri(match.Groups[2].Success ? match.Groups[2].Value : match.Groups[3].Value, problems);
+            return;
+        }
         if (Absolute.IsMatch(value) || Climbing.IsMatch(value))
             problems.Add($"'{value}' reaches outside the pack.");
     }
