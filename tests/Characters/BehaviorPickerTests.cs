@@ -8,7 +8,7 @@ public class BehaviorPickerTests
     [InlineData(2, 2)]
     [InlineData(3, 2)]
     [InlineData(5, 3)]
-    public void NeverRepeatsWithinItsMemoryWhenItHasAChoice(int optionCount, int memory)
+    public void Never_repeats_within_its_memory_when_it_has_a_choice(int optionCount, int memory)
     {
         var picker = new BehaviorPicker(new Random(7), memory);
         string[] options = Enumerable.Range(0, optionCount).Select(i => "clip" + i).ToArray();
@@ -22,7 +22,7 @@ public class BehaviorPickerTests
     }
 
     [Fact]
-    public void NoOptionsGiveNullAndASingleOptionIsPickedAgain()
+    public void No_options_give_null_and_a_single_option_is_picked_again()
     {
         var picker = new BehaviorPicker(null, 2);
 

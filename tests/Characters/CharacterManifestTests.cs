@@ -11,7 +11,7 @@ public class CharacterManifestTests
         """;
 
     [Fact]
-    public void ShippedPuppyIsADogRigPack()
+    public void Shipped_puppy_is_a_dog_rig_pack()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "FensaRia.sln"))) dir = dir.Parent!;
@@ -38,11 +38,11 @@ public class CharacterManifestTests
     [InlineData("""{ "kind": "sprite", "width": 100, "height": 100, "sprites": { "Idle": { "fps": 12 } } }""")]
     [InlineData("""{ "kind": "xaml", "width": 100, "height": 100, "source": "art.xaml", "animations": { "Dancing": ["Spin"] } }""")]
     [InlineData("null")]
-    public void BrokenManifestsThrow(string json) =>
+    public void Broken_manifests_throw(string json) =>
         Assert.Throws<CharacterManifestException>(() => CharacterManifest.Parse(json));
 
     [Fact]
-    public void AnimationsAndSpritesAreLookedUpPerState()
+    public void Animations_and_sprites_are_looked_up_per_state()
     {
         var manifest = CharacterManifest.Parse(Sample);
 
@@ -57,7 +57,7 @@ public class CharacterManifestTests
     }
 
     [Fact]
-    public void ModelPackCarriesItsClipFiles()
+    public void Model_pack_carries_its_clip_files()
     {
         var manifest = CharacterManifest.Parse("""
             { "kind": "Model", "width": 200, "height": 180, "source": "fox.glb", "clipFiles": { "Wave": "wave.glb" } }

@@ -13,7 +13,7 @@ public class AnimationTests
     [InlineData(0.25f, false, 0f)]  // before the first key
     [InlineData(1.75f, false, 2f)]  // after the last key
     [InlineData(-1.0f, false, 1f)]  // negative time wraps into the loop
-    public void SampleReadsTheClipAtTheTime(float time, bool step, float expectedX)
+    public void Sample_reads_the_clip_at_the_time(float time, bool step, float expectedX)
     {
         var node = Puppy.FindNode(DogRig.Tail1);
         var track = new NodeTrack { Translation = new KeyTrack<Vector3>([0.5f, 1.5f], [Vector3.Zero, new(2, 0, 0)], step) };
@@ -28,7 +28,7 @@ public class AnimationTests
     }
 
     [Fact]
-    public void SimplifyStaysWithinBudgetAndKeepsDetailBones()
+    public void Simplify_stays_within_budget_and_keeps_detail_bones()
     {
         var simple = MeshSimplifier.Simplify(Puppy, 300, DogRig.Head, DogRig.EarL, DogRig.EarR);
 
@@ -44,7 +44,7 @@ public class AnimationTests
     }
 
     [Fact]
-    public void AimPointsTheBoneAtItsTipAlongTheDirection()
+    public void Aim_points_the_bone_at_its_tip_along_the_direction()
     {
         var pose = new Pose(Puppy.Nodes.Length);
         pose.SetRest(Puppy);

@@ -41,7 +41,7 @@ public class DogRigTests
     }
 
     [Fact]
-    public void LoadGivesEveryRigBone()
+    public void Load_gives_every_rig_bone()
     {
         string[] trunk = [DogRig.Root, DogRig.Hips, DogRig.Spine, DogRig.Chest, DogRig.Neck, DogRig.Head,
             DogRig.EarL, DogRig.EarR, DogRig.Tail1, DogRig.Tail2, DogRig.Tail3];
@@ -56,7 +56,7 @@ public class DogRigTests
         Enumerable.Range(0, 4).Where(k => Puppy.Joints[vertex][k] == bone).Sum(k => Puppy.Weights[vertex][k]);
 
     [Fact]
-    public void WeightsSumToOneAndChangeGentlyAlongEdges()
+    public void Weights_sum_to_one_and_change_gently_along_edges()
     {
         Assert.All(Enumerable.Range(0, Puppy.Positions.Length), i =>
         {
@@ -73,7 +73,7 @@ public class DogRigTests
     }
 
     [Fact]
-    public void EarsHeadAndTailBindToTheirBones()
+    public void Ears_head_and_tail_bind_to_their_bones()
     {
         Assert.True(Region(EarL).Count(i => Dominant(i) == DogRig.EarL) > 75);
         Assert.True(Region(EarR).Count(i => Dominant(i) == DogRig.EarR) > 75);
@@ -85,7 +85,7 @@ public class DogRigTests
     }
 
     [Fact]
-    public void RestPoseLeavesEveryVertexInPlace()
+    public void Rest_pose_leaves_every_vertex_in_place()
     {
         var skinned = Skin(Rest());
 
@@ -98,7 +98,7 @@ public class DogRigTests
     [InlineData(2, false, true)]
     [InlineData(3, true, false)]
     [InlineData(4, false, false)]
-    public void EachLegIsBoundToItsOwnBonesAndBendsAlone(int box, bool front, bool left)
+    public void Each_leg_is_bound_to_its_own_bones_and_bends_alone(int box, bool front, bool left)
     {
         var own = new[] { 1, 2, 3 }.Select(part => DogRig.Leg(front, left, part)).ToArray();
         var legBones = Puppy.Nodes.Select(n => n.Name).Where(n => n.Length == 3 && n[0] is 'F' or 'H').ToArray();

@@ -12,9 +12,7 @@ public sealed record DesktopWindow(nint Handle, string Title, string? Process, P
 /// <summary>The other programs' windows: which one is in front, their titles and processes.</summary>
 public static class DesktopWindows
 {
-    private const int GwlExStyle = -20;
-    private const int WsExTransparent = 0x20;
-    private const int DwmwaCloaked = 14;
+    private const int DWMWA_CLOAKED = 14;
 
     public static nint Foreground() => GetForegroundWindow();
 
@@ -43,7 +41,7 @@ public static class DesktopWindows
             {
                 var title = Title(h);
                 return new DesktopWindow(h, title, ProcessName(h), WindowInterop.GetBounds(h),
-                    title.Length > 0 && (WindowInterop.GetWindowLong(h, GwlExStyle) & WsExTransparent) == 0);
+                    title.Length > 0 && (WindowInterop.GetWindowLong(h, WindowInterop.GWL_EXSTYLE) & WindowInterop.WS_EX_TRANSPARENT) == 0);
             })
             .ToList();
     }
@@ -67,7 +65,7 @@ public static class DesktopWindows
 
     /// <summary>Cloaked windows (on another virtual desktop, or a suspended app) are not drawn.</summary>
     private static bool IsCloaked(nint hwnd) =>
-        DwmGetWindowAttribute(hwnd, DwmwaCloaked, out var cloaked, sizeof(int)) == 0 && cloaked != 0;
+        DwmGetWindowAttribute(hwnd, DWMWA_CLOAKED, out var cloaked, sizeof(int)) == 0 && cloaked != 0;
 
     private delegate bool EnumWindowsProc(nint hwnd, nint lParam);
 

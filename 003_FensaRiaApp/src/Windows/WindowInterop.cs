@@ -9,8 +9,8 @@ namespace FensaRia.Windows;
 /// </summary>
 public static class WindowInterop
 {
-    private const int GWL_EXSTYLE = -20;
-    private const int WS_EX_TRANSPARENT = 0x20;
+    internal const int GWL_EXSTYLE = -20;
+    internal const int WS_EX_TRANSPARENT = 0x20;
     private const int WS_EX_TOOLWINDOW = 0x80;
     private const int WS_EX_APPWINDOW = 0x40000;
     private const int WS_EX_LAYERED = 0x80000;
