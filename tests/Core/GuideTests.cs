@@ -20,6 +20,7 @@ public class GuideTests
     [InlineData(null, 55, 50, 100, 50, "VisionSnappedToElement")]
     [InlineData("e9", 300, 200, 50, 25, "Vision")]              // gone id: the box; overlaps nothing enough
     [InlineData("e9", -1, 0, 0, 0, "UnknownElement")]
+    [InlineData(null, -1, 0, 0, 0, "NoTarget")]                 // neither an id nor a box
     [InlineData(null, 480, 380, 40, 40, "OffScreen")]           // centre off the monitor
     [InlineData(null, 450, 350, 90, 90, "OffScreen")]           // under half on it
     [InlineData(null, 10, 10, 1, 1, "Implausible")]             // smaller than 4 DIPs

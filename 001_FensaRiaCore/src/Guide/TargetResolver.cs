@@ -46,8 +46,10 @@ public static class TargetResolver
                 return new ResolveResult(null, ResolveFailure.UnknownElement);
         }
 
-        // Reaching here means there is no usable element; target.Box.Value throws if the target
-        // carries neither an id nor a box.
+        // Reaching here means there is no usable element; a target with neither an id nor a box
+        // yields NoTarget.
+        if (target.Box is null)
+            return new ResolveResult(null, ResolveFailure.NoTarget);
         PixelRect box = screen.Frame.ToPhysical(target.Box.Value);
         UiElement? snapped = BestOverlap(box, screen.Elements);
         // A box that overlaps no element well enough is kept as a Vision target instead of being

@@ -45,5 +45,5 @@ public static class TextDirection
         >= '\u0590' and <= '\u08FF' or // Hebrew, Arabic, Syriac, presentation area
         '\u200F' or                    // right-to-left mark
         >= '\uFB1D' and <= '\uFDFF' or
-        >= '\uFE70' and <= '\uFEFF';
+        >= '\uFE70' and <= '\uFEFE';  // U+FEFF, the byte-order mark, is no letter
 }
