@@ -423,7 +423,7 @@ public static partial class DogRig
             // bone takes the first slot.
             if (secondDistance + 1e-5f < firstDistance)
             {
-                firstIndex = second!.Zone == Zone.Leg ? bones.IndexOf(second) : fallback;
+                firstIndex = bones.IndexOf(second!);
                 secondIndex = fallback;
                 (firstDistance, secondSource) = (secondDistance, firstDistance);
             }
