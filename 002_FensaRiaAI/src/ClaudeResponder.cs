@@ -452,7 +452,7 @@ public sealed class ClaudeResponder : IAssistantResponder, IDisposable
     {
         try
         {
-            var client = CreateClient(apiKey);
+            using var client = CreateClient(apiKey);
             var info = await client.Models.Retrieve(ModelCatalog.Normalize(model), null, ct);
             return (true, info.DisplayName);
         }
@@ -478,6 +478,7 @@ public sealed class ClaudeResponder : IAssistantResponder, IDisposable
         // One client is kept and rebuilt only when the stored key changes.
         if (_client == null || _clientKey != key)
         {
+            _client?.Dispose();
             _client = CreateClient(key);
             _clientKey = key;
         }
