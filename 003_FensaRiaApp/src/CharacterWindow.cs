@@ -310,9 +310,15 @@ public partial class CharacterWindow : Window
 
         // Bumping the version cancels any walk in progress so it cannot pull the window away from
         // where it was dropped, and clearing _home keeps GoHome from walking back to the place
-        // before the drag.
+        // before the drag. No walk holds the version then, so the drag settles the cancelled one.
         _walkVersion++;
         _home = null;
+        if (_walking)
+        {
+            _walking = false;
+            (_animator as IOrientableCharacter)?.SetRunning(false);
+            if (!_session.IsBusy) _animator.SetState(_restState);
+        }
         FensaRia.Windows.WindowInterop.MoveTo(_hwnd,
             FensaRia.Core.Geometry.EdgeSnapper.Snap(Bounds, FensaRia.Windows.MonitorService.GetMonitors()));
         SavePosition();
@@ -379,7 +385,7 @@ public partial class CharacterWindow : Window
     {
         // Each walk takes a fresh version; a newer walk or a drag bumps _walkVersion, which ends
         // this loop at its next step and keeps this finally block from clearing _walking, running
-        // 'then' or resetting the pose that the newer walk owns.
+        // 'then' or resetting the pose that the newer walk (or the drag) owns.
         var version = ++_walkVersion;
         var from = Bounds;
         var monitors = FensaRia.Windows.MonitorService.GetMonitors();

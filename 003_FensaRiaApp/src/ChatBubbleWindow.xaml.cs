@@ -286,8 +286,8 @@ public partial class ChatBubbleWindow : Window
     private async void Submit()
     {
         var text = Input.Text;
-        // A question is dropped, not queued, while a reply is running.
-        if (string.IsNullOrWhiteSpace(text) || _session.IsBusy)
+        // A question is dropped, not queued, while a look or a reply is running.
+        if (string.IsNullOrWhiteSpace(text) || _session.IsBusy || _capturing)
             return;
         Input.Clear();
         _character.Guide?.OnUserTyped();

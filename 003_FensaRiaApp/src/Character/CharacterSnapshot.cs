@@ -33,7 +33,8 @@ public static class CharacterSnapshot
             if (pose is "left" or "right")
                 model.Face(pose == "left" ? Facing.Left : Facing.Right);
             else if (pose?.Split(',') is [var x, var y])
-                model.PointToward(new Vector2(float.Parse(x), float.Parse(y)));
+                model.PointToward(new Vector2(float.Parse(x, System.Globalization.CultureInfo.InvariantCulture),
+                    float.Parse(y, System.Globalization.CultureInfo.InvariantCulture)));
 
             // FENSARIA_SNAP_T picks the animation time in seconds; if it is unset or unparsable, 1
             // is used.
@@ -45,8 +46,9 @@ public static class CharacterSnapshot
             {
                 var sw = Stopwatch.StartNew();
                 // Sixty frames at 30 steps per second, from time 1 to about 2.97; the total is
-                // averaged per frame.
+                // averaged per frame, and the model is settled back at the requested time.
                 for (int i = 0; i < 60; i++) model.RenderSettled(1 + i / 30.0);
+                model.RenderSettled(t);
                 string perfPath = path + ".perf.txt";
                 File.WriteAllText(perfPath,
                     $"pose+skin+mesh update: {sw.Elapsed.TotalMilliseconds / 60.0:F1} ms/frame");
@@ -58,7 +60,8 @@ public static class CharacterSnapshot
             if (pose is "left" or "right")
                 dog.Face(pose == "left" ? Facing.Left : Facing.Right);
             else if (pose?.Split(',') is [var x, var y])
-                dog.PointToward(new Vector2(float.Parse(x), float.Parse(y)));
+                dog.PointToward(new Vector2(float.Parse(x, System.Globalization.CultureInfo.InvariantCulture),
+                    float.Parse(y, System.Globalization.CultureInfo.InvariantCulture)));
 
             // Flags are matched as substrings, so one variable can hold several, e.g. "up,wave".
             string flags = Environment.GetEnvironmentVariable("FENSARIA_DOG") ?? "";
@@ -75,6 +78,7 @@ public static class CharacterSnapshot
             {
                 var sw = Stopwatch.StartNew();
                 for (int i = 0; i < 60; i++) dog.RenderSettled(1 + i / 30.0);
+                dog.RenderSettled(t);
                 string perfPath = path + ".perf.txt";
                 File.WriteAllText(perfPath,
                     $"pose+skin+mesh update: {sw.Elapsed.TotalMilliseconds / 60.0:F1} ms/frame (includes 40 easing steps)");

@@ -193,10 +193,13 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
     private void SwitchClip(AnimationClip? clip)
     {
         // The loop count is redrawn even when the same clip is picked again, so a repeated pick
-        // still plays another one or two loops.
+        // still plays another one or two loops, counted from its current playthrough.
         _loopsLeft = Random.Shared.Next(1, 3);
         if (clip == _clip)
+        {
+            if (clip?.Duration > 0) _clipStart = Now - (Now - _clipStart) % clip.Duration;
             return;
+        }
 
         _previousClip = _clip;
         // Snapshot the current pose before the clip changes; the next 0.3 s melt from this
