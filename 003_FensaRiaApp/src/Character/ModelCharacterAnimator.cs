@@ -44,6 +44,7 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
 
     private readonly Pose _pose;              // what the bones currently hold
     private readonly Pose _blendFrom;         // where those bones were when the clip last changed
+    private readonly Pose _sampled;           // the clip (and blend) alone, before the procedural layers
     private readonly Matrix4x4[] _world;
     private readonly Matrix4x4[] _skin;
     private readonly System.Numerics.Vector3[] _positions;
@@ -114,6 +115,7 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
         var nodes = model.Nodes.Length;
         _pose = new Pose(nodes);
         _blendFrom = new Pose(nodes);
+        _sampled = new Pose(nodes);
         _world = new Matrix4x4[nodes];
         _skin = new Matrix4x4[model.SkinJoints.Length];
         _positions = new System.Numerics.Vector3[model.Positions.Length];
@@ -203,8 +205,9 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
 
         _previousClip = _clip;
         // Snapshot the current pose before the clip changes; the next 0.3 s melt from this
-        // snapshot rather than from the old clip.
-        _blendFrom.CopyFrom(_pose);
+        // snapshot rather than from the old clip. The procedural layers are left out of it, since
+        // every frame adds them again on top of the blend.
+        _blendFrom.CopyFrom(_sampled);
         _blendStart = Now;
         _clip = clip;
         _clipStart = Now;
@@ -306,6 +309,7 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
             _pose.CopyFrom(_blendFrom);
             _pose.BlendTowards(current, Math.Clamp(progress, 0f, 1f));
         }
+        _sampled.CopyFrom(_pose);
 
         // A one-off clip occupies just long enough to read, then the state's own
         // animation carries on or a fresh pick is made.
@@ -753,10 +757,9 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
             return;
 
         // A pointing direction wins over where you are.
-        var target = _pointDir ?? _lookDir;
-        var direction = target is { } d && d.LengthSquared() > 1f
+        var direction = _pointDir ?? (_lookDir is { } d && d.LengthSquared() > 1f
             ? Vector2.Normalize(d)
-            : Vector2.Zero;
+            : Vector2.Zero);
 
         // Eased so the glance carries over and winds back rather than tracking a
         // cursor at refresh rate, which would read as nervousness.
