@@ -338,8 +338,9 @@ public partial class CharacterWindow : Window
         var onSameMonitor = FensaRia.Core.Geometry.ScreenLayout.FindMonitor(own,
             FensaRia.Windows.MonitorService.GetMonitors()).Bounds == monitor.Bounds;
         // A target on the same monitor, not overlapping the character and within 380
-        // device-independent pixels, gets pointed at without walking.
-        if (onSameMonitor &&
+        // device-independent pixels, gets pointed at without walking, unless a walk is still under
+        // way: a new walk then takes over, so the old one cannot point at its own target at the end.
+        if (!_walking && onSameMonitor &&
             !FensaRia.Core.Geometry.GuideLayout.Overlaps(own, target, margin) &&
             Distance(own.Center, target.Center) < monitor.ToPixels(380))
         {

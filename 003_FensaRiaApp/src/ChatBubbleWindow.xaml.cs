@@ -378,10 +378,12 @@ public partial class ChatBubbleWindow : Window
 
     private void OnSendClick(object sender, RoutedEventArgs e)
     {
-        // While a reply or a look at the screen is under way, the button stops it.
+        // While a reply or a look at the screen is under way, the button stops it; the guide's own
+        // automatic turns have no handle here, so they stop with the guiding.
         if (_session.IsBusy || _capturing)
         {
-            _replyCts?.Cancel();
+            if (_replyCts is { } cts) cts.Cancel();
+            else _character.Guide?.StopGuiding();
             return;
         }
         Submit();
