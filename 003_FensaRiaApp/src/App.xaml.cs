@@ -53,9 +53,8 @@ public partial class App : Application
         }
 
         var pack = LoadCharacter(_settings.Current.Character);
-        var settings = _settings;
-        var session = new ChatSession(new ClaudeResponder(_keys, () => settings.Current.Model,
-            () => settings.Current.DoItMode, () => settings.Current.StepModel));
+        var session = new ChatSession(new ClaudeResponder(_keys, () => _settings.Current.Model,
+            () => _settings.Current.DoItMode, () => _settings.Current.StepModel));
         var character = new CharacterWindow(pack, session, _settings);
         character.Guide = new GuideController(session, _settings, character);
         _speech = new SpokenReplies(session, _settings, character);

@@ -7,7 +7,6 @@ using FensaRia.Core.Chat;
 using FensaRia.Core.Screen;
 using FensaRia.Windows;
 using Animation = System.Windows.Media.Animation;
-using Duration = System.Windows.Duration;
 
 namespace FensaRia.App;
 
@@ -140,15 +139,15 @@ public partial class ChatBubbleWindow : Window
 
         var character = _character.Bounds;
         var monitor = ScreenLayout.FindMonitor(character, MonitorService.GetMonitors());
-        var size = WindowInterop.GetBounds(_hwnd);
+        var bounds = WindowInterop.GetBounds(_hwnd);
         var avoid = _character.Guide?.AvoidArea;
         PixelPoint position;
         if (_pinned)
         {
             // With no remembered bottom, the current bottom edge is used, so a taller window grows
             // upward from it.
-            var bottom = _bottom ?? size.Y + size.Height;
-            var pinned = new PixelRect(size.X, bottom - size.Height, size.Width, size.Height);
+            var bottom = _bottom ?? bounds.Y + bounds.Height;
+            var pinned = new PixelRect(bounds.X, bottom - bounds.Height, bounds.Width, bounds.Height);
             // The monitor is looked up from the pinned rectangle, not the character, so a chat
             // dragged to another screen stays there.
             position = ScreenLayout.ClampInto(
@@ -158,20 +157,20 @@ public partial class ChatBubbleWindow : Window
         {
             // While Yoco is busy (or guiding) its bounds change; once placed, the chat stays put
             // and only yields when it would cover or hide Yoco.
-            position = BubblePlacer.Stay(size, _bottom, character, monitor.WorkArea,
+            position = BubblePlacer.Stay(bounds, _bottom, character, monitor.WorkArea,
                 monitor.ToPixels(GapDips), avoid);
         }
         else
         {
             // Free placement is used on first show and whenever the session is idle and no guiding
             // runs.
-            position = BubblePlacer.Place(character, size.Size, monitor.WorkArea, monitor.ToPixels(GapDips), avoid).Position;
+            position = BubblePlacer.Place(character, bounds.Size, monitor.WorkArea, monitor.ToPixels(GapDips), avoid).Position;
         }
         WindowInterop.MoveTo(_hwnd, position);
         _placed = true;
         // Remembering the bottom edge keeps later height changes anchored to it: a 200px-high
         // window at Y=500 stores 700.
-        _bottom = position.Y + size.Height;
+        _bottom = position.Y + bounds.Height;
     }
 
     private void OnHeaderMouseDown(object sender, MouseButtonEventArgs e)

@@ -49,8 +49,7 @@ public static class CharacterSnapshot
                 // averaged per frame, and the model is settled back at the requested time.
                 for (int i = 0; i < 60; i++) model.RenderSettled(1 + i / 30.0);
                 model.RenderSettled(t);
-                string perfPath = path + ".perf.txt";
-                File.WriteAllText(perfPath,
+                File.WriteAllText(path + ".perf.txt",
                     $"pose+skin+mesh update: {sw.Elapsed.TotalMilliseconds / 60.0:F1} ms/frame");
             }
         }
@@ -79,8 +78,7 @@ public static class CharacterSnapshot
                 var sw = Stopwatch.StartNew();
                 for (int i = 0; i < 60; i++) dog.RenderSettled(1 + i / 30.0);
                 dog.RenderSettled(t);
-                string perfPath = path + ".perf.txt";
-                File.WriteAllText(perfPath,
+                File.WriteAllText(path + ".perf.txt",
                     $"pose+skin+mesh update: {sw.Elapsed.TotalMilliseconds / 60.0:F1} ms/frame (includes 40 easing steps)");
             }
         }

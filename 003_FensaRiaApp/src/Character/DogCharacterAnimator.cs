@@ -475,7 +475,7 @@ public sealed partial class DogCharacterAnimator : ICharacterAnimator, IOrientab
 		for (int k = 0; k < 2; k++)
 		{
 			Tilt(_f1[k], (-22 * crouch + 46 * lift) * amp);
-			Tilt(_f2[k], (44 * crouch * -1 - 70 * lift) * amp);
+			Tilt(_f2[k], (-44 * crouch - 70 * lift) * amp);
 			Tilt(_h1[k], 30 * crouch - 34 * lift);
 			Tilt(_h2[k], -62 * crouch + 22 * lift);
 			Tilt(_h3[k], 34 * crouch + 26 * lift);
@@ -544,13 +544,13 @@ public sealed partial class DogCharacterAnimator : ICharacterAnimator, IOrientab
 	private void ApplyLife(float t, float tState, float up, float lie)
 	{
 		// Breathing: slow and deep asleep, light at rest, quicker and shallower on the move.
-		float loopSpeed, loopWeight;
-		if (State == CharacterState.Sleeping) { loopSpeed = 1.2f; loopWeight = 0.03f; }
-		else if (_move <= 0.5f) { loopSpeed = 2.1f; loopWeight = 0.018f; }
-		else { loopSpeed = 5f; loopWeight = 0.012f; }
-		var loop = MathF.Sin(t * loopSpeed);
-		if (_chest >= 0) _pose.S[_chest] *= new Vector3(1 + loopWeight * loop, 1 + loopWeight * loop, 1);
-		if (_spine >= 0) _pose.S[_spine] *= new Vector3(1 + loopWeight * 0.6f * loop, 1 + loopWeight * 0.5f * loop, 1);
+		float breathSpeed, breathDepth;
+		if (State == CharacterState.Sleeping) { breathSpeed = 1.2f; breathDepth = 0.03f; }
+		else if (_move <= 0.5f) { breathSpeed = 2.1f; breathDepth = 0.018f; }
+		else { breathSpeed = 5f; breathDepth = 0.012f; }
+		var breath = MathF.Sin(t * breathSpeed);
+		if (_chest >= 0) _pose.S[_chest] *= new Vector3(1 + breathDepth * breath, 1 + breathDepth * breath, 1);
+		if (_spine >= 0) _pose.S[_spine] *= new Vector3(1 + breathDepth * 0.6f * breath, 1 + breathDepth * 0.5f * breath, 1);
 
 		// Tail: still in sleep, a slow swish at rest, a carried wag on the move, and a fast,
 		// lifted wag when upright or jumping.
@@ -608,7 +608,7 @@ public sealed partial class DogCharacterAnimator : ICharacterAnimator, IOrientab
 		// must stay the last step of the pose.
 		Animator.ComputeWorld(_model, _pose, _world);
 		float ground = float.MaxValue;
-		float cof = 0;
+		float hindZ = 0;
 		for (int k = 0; k < 2; k++)
 		{
 			var f = Vector3.Transform(_frontPaw[k], _world[_f3[k]]);
@@ -618,7 +618,7 @@ public sealed partial class DogCharacterAnimator : ICharacterAnimator, IOrientab
 			ground = MathF.Min(ground, MathF.Min(up > 0.5f ? float.MaxValue : f.Y, h.Y));
 			// Averages the two hind paws' forward position; the body shifts by its offset from the
 			// rest value scaled by uprightness, so the haunches stay under the raised body.
-			cof += h.Z / 2;
+			hindZ += h.Z / 2;
 		}
 
 		// Lying raises the body a little; the gait adds a bounce that grows with the gallop.
@@ -627,7 +627,7 @@ public sealed partial class DogCharacterAnimator : ICharacterAnimator, IOrientab
 		_pose.T[_root] += new Vector3(
 			0,
 			-ground + lift + step + _jumpHeight,
-			(_hindPawZ - cof) * up * 0.6f);
+			(_hindPawZ - hindZ) * up * 0.6f);
 	}
 
 	/// <summary>
@@ -717,13 +717,13 @@ public sealed partial class DogCharacterAnimator : ICharacterAnimator, IOrientab
 
 		// The dog is longer than it is deep, so the frame fits the length plainly; the
 		// opt-in wide frame (development only) also fits the standing height for tuning.
-		bool frameHeight = Environment.GetEnvironmentVariable("FENSARIA_DOGWIDE") == "1";
+		bool wideFrame = Environment.GetEnvironmentVariable("FENSARIA_DOGWIDE") == "1";
 		const double fov = 24;
 		// The share of the frame's height left below the dog for the floor and its shadow.
-		double floorShare = frameHeight ? 0.35 : 0.07;
+		double floorShare = wideFrame ? 0.35 : 0.07;
 		// The half span covers 1.3 lengths or 1.5 heights, whichever is larger; the distance then
 		// fits that span across the horizontal field of view.
-		double halfSpan = Math.Max(_length * 1.3, _height * 1.5) * (frameHeight ? 1.5 : 1);
+		double halfSpan = Math.Max(_length * 1.3, _height * 1.5) * (wideFrame ? 1.5 : 1);
 		double distance = halfSpan * aspect / 2 / Math.Tan(fov * Math.PI / 360);
 		var cam = new PerspectiveCamera(
 			new Point3D(0, halfSpan * (0.5 - floorShare), distance),

@@ -1,7 +1,8 @@
 namespace FensaRia.App.Character;
 
 /// <summary>
-/// 角色状态到动画的翻译层。上层应只依赖此接口，由具体实现决定如何驱动动画。
+/// Turns character states into animation. Callers depend only on this interface, and each
+/// implementation decides how to drive its animation.
 /// </summary>
 public interface ICharacterAnimator
 {

@@ -4,7 +4,8 @@ using FensaRia.Core.Geometry;
 namespace FensaRia.App.Character;
 
 /// <summary>
-/// 可把朝向交给宿主控制的角色（例如幼犬：不自行随机转向，而是跟随小狐位置）。
+/// A character that can hand its orientation to the host (for example the puppy, which does
+/// not turn at random on its own but follows the fox's position).
 /// </summary>
 public interface IOrientableCharacter
 {
@@ -16,35 +17,41 @@ public interface IOrientableCharacter
     void Face(Facing facing);
 
     /// <summary>
-    /// 让角色朝向某个屏幕方向（单位向量，y 向上）；null 则退回目光找寻。
-    /// 角色应只调整身体朝向，而不转动眼部，从而在自然扫视时模拟"看见了什么令它注意"。
+    /// Turns the character towards a screen direction (a unit vector, y up); null goes back to
+    /// looking around. The character turns only its body, not its eyes, so that among its natural
+    /// glances it seems to have noticed something.
     /// </summary>
     void PointToward(Vector2? screenDirection);
 
     /// <summary>
-    /// 不转动躯干，只把眼睛短暂朝向某个屏幕方向再收回——用于"好信号"：
-    /// 仅瞄一眼，转瞬即逝，是旁观者比真人更难察觉的低调注意力变化。null 退回普通找寻。
+    /// Without turning the body, turns only the eyes briefly towards a screen direction and back,
+    /// for a "good signal": a mere glance, gone at once, a quiet shift of attention that an onlooker
+    /// notices less than in a real person. null goes back to looking around as usual.
     /// </summary>
     void LookToward(Vector2? screenDirection);
 
     /// <summary>
-    /// 正在听指令时歪一下头的姿态。仅在没有别的注视目标时生效，且不受视线动画遮盖。
+    /// The head tilt while listening to an instruction. It applies only when there is no other gaze
+    /// target, and the gaze animation does not cover it.
     /// </summary>
     void SetListening(bool listening);
 
     /// <summary>
-    /// 无条件播放一次（命令动画）：用户点头脚本、"乖"夸奖要尽量被看见。
-    /// 返回是否真的播放了，供宿主在被跳过时重新调度。
+    /// Plays a clip once, unconditionally (a commanded animation): a user's nod script or a "good
+    /// dog" praise should be seen whenever possible. Returns whether it really played, so the host
+    /// can schedule it again when it was skipped.
     /// </summary>
     bool PlayOnce(string clip);
 
     /// <summary>
-    /// 本体高度指明屏幕向上时，把角色身体姿态扶正到屏幕感的直立朝向；false 回到常态。
+    /// Straightens the character's body into an upright stance, its height pointing up the screen;
+    /// false returns to the usual pose.
     /// </summary>
     void SetUpright(bool upright);
 
     /// <summary>
-    /// 角色出发赶去时切到奔跑姿态；false 回到常态。
+    /// Switches to the running gait when the character sets off in a hurry; false returns to the
+    /// usual gait.
     /// </summary>
     void SetRunning(bool running);
 }

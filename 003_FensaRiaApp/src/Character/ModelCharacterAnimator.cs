@@ -47,8 +47,8 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
     private readonly Pose _sampled;           // the clip (and blend) alone, before the procedural layers
     private readonly Matrix4x4[] _world;
     private readonly Matrix4x4[] _skin;
-    private readonly System.Numerics.Vector3[] _positions;
-    private readonly System.Numerics.Vector3[] _normals;
+    private readonly Vector3[] _positions;
+    private readonly Vector3[] _normals;
 
     private AnimationClip? _clip;
     private AnimationClip? _previousClip;
@@ -58,14 +58,14 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
     /// </summary>
     private double _blendStart = -10;
     private double _stateStart;         // when the current state began, for gestures that ease in
-    private System.Numerics.Vector2? _pointDir;
+    private Vector2? _pointDir;
     private float _pointWeight;
     /// <summary>
     /// Always reset to 1 or 2 by SwitchClip; PlayOnce forces it back to 1.
     /// </summary>
     private int _loopsLeft = 1;         // full playthroughs of the current clip before it may change
-    private System.Numerics.Vector2? _lookDir;   // where you are, so the head turns toward you
-    private System.Numerics.Vector2 _gaze;       // the same, but eased so the glance never snaps
+    private Vector2? _lookDir;   // where you are, so the head turns toward you
+    private Vector2 _gaze;       // the same, but eased so the glance never snaps
     private bool _listening;
     private readonly int _spine;
     private readonly int _lKnee, _rKnee;   // knees, so the hind legs can fold
@@ -96,7 +96,7 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
     /// The render tier sits in the high word of RenderCapability.Tier; zero there means WPF is
     /// drawing in software.
     /// </summary>
-    private static bool SoftwareRendering => (System.Windows.Media.RenderCapability.Tier >> 16) == 0;
+    private static bool SoftwareRendering => (RenderCapability.Tier >> 16) == 0;
     private static GraphicsProfile Profile => GraphicsProfile.For(Quality, SoftwareRendering);
 
     public ModelCharacterAnimator(SkinnedModel model, CharacterManifest manifest, out FrameworkElement visual)
@@ -118,8 +118,8 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
         _sampled = new Pose(nodes);
         _world = new Matrix4x4[nodes];
         _skin = new Matrix4x4[model.SkinJoints.Length];
-        _positions = new System.Numerics.Vector3[model.Positions.Length];
-        _normals = new System.Numerics.Vector3[model.Positions.Length];
+        _positions = new Vector3[model.Positions.Length];
+        _normals = new Vector3[model.Positions.Length];
 
         _hips = model.FindNode("Hips");
         _head = model.FindNode("Head");
@@ -161,9 +161,9 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
 
         // The pose advances each time the screen is composited rather than from a timer
         // on a second thread. While the visual is unloaded the handler is detached.
-        _host.Loaded += (_, _) => System.Windows.Media.CompositionTarget.Rendering += OnRendering;
+        _host.Loaded += (_, _) => CompositionTarget.Rendering += OnRendering;
         // Detaching on unload keeps the static Rendering event from holding this animator alive.
-        _host.Unloaded += (_, _) => System.Windows.Media.CompositionTarget.Rendering -= OnRendering;
+        _host.Unloaded += (_, _) => CompositionTarget.Rendering -= OnRendering;
     }
 
     public void SetState(CharacterState state)
@@ -262,7 +262,7 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
             DevTrace.Write(
                 $"animation: state={State} screen refreshes/s={_statCallbacks / span:F0} drawn frames/s={_statFrames / span:F0} " +
                 $"cost per frame={(_statFrames == 0 ? 0 : _statCost / _statFrames * 1000):F1} ms vertices={_model.Positions.Length} " +
-                $"render tier={System.Windows.Media.RenderCapability.Tier >> 16} gc0={GC.CollectionCount(0)} gc2={GC.CollectionCount(2)}");
+                $"render tier={RenderCapability.Tier >> 16} gc0={GC.CollectionCount(0)} gc2={GC.CollectionCount(2)}");
             _statCallbacks = _statFrames = 0;
             _statCost = 0;
             _statSince = Now;
@@ -331,8 +331,8 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
         ApplyProcedural((float)(now - _stateStart), (float)now);
 
         // Ease onto or off all fours depending on what the character is doing.
-        _quad += (WantsAllFours ? 1 : -1) * (float)delta * 2.6f;
-        _quad = Math.Clamp(_quad, 0f, 1f);
+        _allFours += (WantsAllFours ? 1 : -1) * (float)delta * 2.6f;
+        _allFours = Math.Clamp(_allFours, 0f, 1f);
         ApplyAllFours((float)now);
 
         ApplyGaze();        // after the procedural pose, so the head turns over a nod and not the reverse
@@ -341,7 +341,7 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
 
         // Once mostly on all fours, the model turns side-on: 76° while walking and 58° at rest,
         // toward the last chest side. Otherwise it follows the requested facing.
-        var target = _quad > 0.5f ? _side * (State == CharacterState.Walking ? 76f : 58f) : _targetYawDeg;
+        var target = _allFours > 0.5f ? _side * (State == CharacterState.Walking ? 76f : 58f) : _targetYawDeg;
         // The turn is limited to 300°/s. For example, a 33 ms frame turns at most 10°.
         var step = (float)(FacingDegPerSecond * delta);
         _yawDeg += Math.Clamp(target - _yawDeg, -step, step);
@@ -381,7 +381,7 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
     }
 
     private static TCollection Filled<TCollection, T>(int count)
-        where TCollection : System.Collections.Generic.ICollection<T>, new()
+        where TCollection : ICollection<T>, new()
         where T : struct
     {
         var collection = new TCollection();
@@ -408,13 +408,11 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
     private Vector3DCollection[]? _normalBuffers;
     private int _buffer;
 
-#pragma warning disable IDE0059
     private int _statCallbacks, _statFrames;
     private double _statCost, _statSince;
-#pragma warning restore IDE0059
 
     private bool _running;
-    private float _quad;
+    private float _allFours;
     private float _lean;
 
     private static FrameworkElement BuildViewport(SkinnedModel model, MeshGeometry3D mesh, AxisAngleRotation3D yaw, double aspect, GraphicsProfile profile)
@@ -453,29 +451,29 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
         transform.Children.Add(new RotateTransform3D(yaw));
         model3D.Transform = transform;
 
-        var lights = new Model3DGroup();
+        var scene = new Model3DGroup();
         if (!profile.FillLight)
         {
-            lights.Children.Add(new AmbientLight(Color.FromRgb(135, 128, 124)));
-            lights.Children.Add(new DirectionalLight(Color.FromRgb(235, 228, 218), new Vector3D(-0.5, -0.6, -1)));
+            scene.Children.Add(new AmbientLight(Color.FromRgb(135, 128, 124)));
+            scene.Children.Add(new DirectionalLight(Color.FromRgb(235, 228, 218), new Vector3D(-0.5, -0.6, -1)));
         }
         else
         {
-            lights.Children.Add(new AmbientLight(Color.FromRgb(105, 100, 98)));
-            lights.Children.Add(new DirectionalLight(Color.FromRgb(235, 228, 218), new Vector3D(-0.5, -0.6, -1)));
-            lights.Children.Add(new DirectionalLight(Color.FromRgb(120, 105, 95), new Vector3D(0.8, -0.2, 0.6)));
+            scene.Children.Add(new AmbientLight(Color.FromRgb(105, 100, 98)));
+            scene.Children.Add(new DirectionalLight(Color.FromRgb(235, 228, 218), new Vector3D(-0.5, -0.6, -1)));
+            scene.Children.Add(new DirectionalLight(Color.FromRgb(120, 105, 95), new Vector3D(0.8, -0.2, 0.6)));
         }
-        lights.Children.Add(model3D);
+        scene.Children.Add(model3D);
 
         var height = model.BoundsMax.Y - model.BoundsMin.Y;
-        var margin = height * 1.3;      // body fills the window
+        var framedHeight = height * 1.3;      // body fills the window
         // The camera distance fits the framed height into a 24° field of view, scaled by the
         // window's aspect ratio.
-        var distance = margin * aspect / 2 / Math.Tan(24 * Math.PI / 180 / 2);
+        var distance = framedHeight * aspect / 2 / Math.Tan(24 * Math.PI / 180 / 2);
 
         // Camera looks straight ahead from a little below the middle of the frame.
         var camera = new PerspectiveCamera(
-            new Point3D(0, model.BoundsMin.Y + margin / 2 - height * 0.07, distance),
+            new Point3D(0, model.BoundsMin.Y + framedHeight / 2 - height * 0.07, distance),
             new Vector3D(0, 0, -1), new Vector3D(0, 1, 0), 24)
         {
             NearPlaneDistance = 0.05,
@@ -488,10 +486,10 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
             ClipToBounds = false,
             IsHitTestVisible = true,
         };
-        viewport.Children.Add(new System.Windows.Media.Media3D.ModelVisual3D { Content = lights });
+        viewport.Children.Add(new ModelVisual3D { Content = scene });
 
         // subtle ground contact shadow so the model doesn't look floating in space
-        var soles = (margin / 2 - (margin / 2 - height * 0.07)) / margin;  // feet fraction of height
+        var soles = (framedHeight / 2 - (framedHeight / 2 - height * 0.07)) / framedHeight;  // feet fraction of height
         var shadow = new RadialGradientBrush();
         shadow.GradientStops.Add(new GradientStop(Color.FromArgb(70, 0, 0, 0), 0));
         shadow.GradientStops.Add(new GradientStop(Color.FromArgb(38, 0, 0, 0), 0.55));
@@ -538,9 +536,9 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
     /// <summary>Bends the body onto all fours by the eased share of the transition.</summary>
     private void ApplyAllFours(float t)
     {
-        // Smoothstep of the transition share. For example, _quad = 0.5 gives 0.5, and _quad = 0.25
+        // Smoothstep of the transition share. For example, _allFours = 0.5 gives 0.5, and _allFours = 0.25
         // gives about 0.16.
-        var amount = _quad * _quad * (3f - 2f * _quad);
+        var amount = _allFours * _allFours * (3f - 2f * _allFours);
         if (amount <= 0.001f || _hips < 0)
             return;
 
@@ -554,7 +552,7 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
 
         // At a walk the legs move in diagonal pairs; at a run the front pair
         // and the hind pair each move together.
-        var leftHind = _running ? -phase : -phase;
+        var leftHind = -phase;
         var rightHind = _running ? -phase : phase;
 
         // Tip the body forward onto the front legs, rocking a little at a run.
@@ -618,12 +616,12 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
     }
 
     /// <summary>Extends an arm to point at the given screen direction (+x right, +y up). Null = relaxed.</summary>
-    public void PointToward(System.Numerics.Vector2? screenDirection)
+    public void PointToward(Vector2? screenDirection)
     {
         // Directions of length 1 or less count as no direction at all, so a tiny offset never
         // raises an arm.
         _pointDir = screenDirection is { } d && d.LengthSquared() > 1f
-            ? System.Numerics.Vector2.Normalize(d)
+            ? Vector2.Normalize(d)
             : null;
 
         // turn toward the side pointed at, and keep a little angle at rest
@@ -657,7 +655,7 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
         else if (!listening && _pointDir == null) _targetYawDeg = 10f;
     }
 
-    public void LookToward(System.Numerics.Vector2? screenDirection) => _lookDir = screenDirection;
+    public void LookToward(Vector2? screenDirection) => _lookDir = screenDirection;
 
     private void ApplyProcedural(float tState, float t)
     {
@@ -790,7 +788,7 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
         _pose.R[_head] = Quaternion.Normalize(Quaternion.Concatenate(nod, _pose.R[_head]));
     }
 
-    private static Point3DCollection ToPoints(System.Numerics.Vector3[] v)
+    private static Point3DCollection ToPoints(Vector3[] v)
     {
         var c = new Point3DCollection(v.Length);
         foreach (var p in v) c.Add(new Point3D(p.X, p.Y, p.Z));
@@ -798,7 +796,7 @@ public sealed class ModelCharacterAnimator : ICharacterAnimator, IOrientableChar
         return c;
     }
 
-    private static Vector3DCollection ToVectors(System.Numerics.Vector3[] v)
+    private static Vector3DCollection ToVectors(Vector3[] v)
     {
         var c = new Vector3DCollection(v.Length);
         foreach (var n in v) c.Add(new Vector3D(n.X, n.Y, n.Z));

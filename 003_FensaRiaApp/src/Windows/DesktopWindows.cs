@@ -53,7 +53,7 @@ public static class DesktopWindows
         GetWindowThreadProcessId(hwnd, out var pid);
         try
         {
-            using var process = Process.GetProcessById((int)pid);
+            using var process = Process.GetProcessById(pid);
             return process.ProcessName;
         }
         // The process may have ended since its window was listed.

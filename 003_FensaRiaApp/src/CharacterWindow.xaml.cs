@@ -23,7 +23,7 @@ public partial class CharacterWindow : Window
     private const double RunSpeed = 620;
 
     private readonly ICharacterAnimator _animator;
-    private readonly FensaRia.Core.Chat.ChatSession _session;
+    private readonly ChatSession _session;
     private readonly SettingsService _settings;
     private readonly ScaleTransform _flip = new(1, 1);
     private readonly ScaleTransform _size = new(1, 1);
@@ -44,7 +44,7 @@ public partial class CharacterWindow : Window
     private DateTime _nextRoam = DateTime.UtcNow + TimeSpan.FromSeconds(12);
     private bool _listening;
 
-    public CharacterWindow(CharacterPack pack, FensaRia.Core.Chat.ChatSession session, SettingsService settings)
+    public CharacterWindow(CharacterPack pack, ChatSession session, SettingsService settings)
     {
         InitializeComponent();
         _session = session;
@@ -77,8 +77,8 @@ public partial class CharacterWindow : Window
         SourceInitialized += (_, _) =>
         {
             _hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-            FensaRia.Windows.WindowInterop.MakeToolWindow(_hwnd, hideFromTaskSwitcher: true);
-            FensaRia.Windows.WindowInterop.ExcludeFromCapture(_hwnd);
+            WindowInterop.MakeToolWindow(_hwnd, hideFromTaskSwitcher: true);
+            WindowInterop.ExcludeFromCapture(_hwnd);
         };
 
         Loaded += (_, _) =>
@@ -134,12 +134,12 @@ public partial class CharacterWindow : Window
         if (_animator is not IOrientableCharacter character || !IsVisible || _hwnd == 0) return;
 
         var now = DateTime.UtcNow;
-        var cursor = FensaRia.Windows.WindowInterop.GetCursorPosition();
+        var cursor = WindowInterop.GetCursorPosition();
         var bounds = Bounds;
         var eyes = new PixelPoint(bounds.Center.X, bounds.Top + bounds.Height / 4);
         if (_listening && _bubble is { IsVisible: true } bubble)
         {
-            var bubbleBounds = FensaRia.Windows.WindowInterop.GetBounds(
+            var bubbleBounds = WindowInterop.GetBounds(
                 new System.Windows.Interop.WindowInteropHelper(bubble).Handle);
             character.LookToward(new System.Numerics.Vector2(
                 bubbleBounds.Center.X - eyes.X, bubbleBounds.Center.Y - eyes.Y));
@@ -167,7 +167,7 @@ public partial class CharacterWindow : Window
             return;
         }
 
-        var monitors = FensaRia.Windows.MonitorService.GetMonitors();
+        var monitors = MonitorService.GetMonitors();
         var monitor = ScreenLayout.FindMonitor(new PixelRect(cursor.X, cursor.Y, 1, 1), monitors);
         var free = !_walking && !_session.IsBusy && !IsBubbleOpen && Guide?.IsGuiding != true &&
                    _animator.State == CharacterState.Idle;
@@ -262,14 +262,14 @@ public partial class CharacterWindow : Window
     }
 
     public nint Handle => _hwnd;
-    public PixelRect Bounds => FensaRia.Windows.WindowInterop.GetBounds(_hwnd);
+    public PixelRect Bounds => WindowInterop.GetBounds(_hwnd);
     public bool IsBubbleOpen => _bubble?.IsVisible == true;
 
     public GuideController? Guide { get; set; }
 
     private void PlaceInitially()
     {
-        var monitors = FensaRia.Windows.MonitorService.GetMonitors();
+        var monitors = MonitorService.GetMonitors();
         var bounds = Bounds;
         var size = bounds.Size;
         PixelPoint position;
@@ -285,7 +285,7 @@ public partial class CharacterWindow : Window
         {
             position = ScreenLayout.DefaultCharacterPosition(size, monitors);
         }
-        FensaRia.Windows.WindowInterop.MoveTo(_hwnd, position);
+        WindowInterop.MoveTo(_hwnd, position);
     }
 
     /// <summary>A plain click toggles the chat bubble; a drag moves the character, which then
@@ -293,16 +293,16 @@ public partial class CharacterWindow : Window
     private void OnMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         Touch();
-        var cursorBefore = FensaRia.Windows.WindowInterop.GetCursorPosition();
+        var cursorBefore = WindowInterop.GetCursorPosition();
         // DragMove throws when the left button is no longer down; the click is then ignored.
         try { DragMove(); }
         catch (InvalidOperationException) { return; }
 
-        var cursorAfter = FensaRia.Windows.WindowInterop.GetCursorPosition();
+        var cursorAfter = WindowInterop.GetCursorPosition();
         // Movement within the system drag threshold on both axes counts as a click rather than a
         // drag.
-        if (Math.Abs(cursorAfter.X - cursorBefore.X) <= FensaRia.Windows.WindowInterop.DragThreshold().Width &&
-            Math.Abs(cursorAfter.Y - cursorBefore.Y) <= FensaRia.Windows.WindowInterop.DragThreshold().Height)
+        if (Math.Abs(cursorAfter.X - cursorBefore.X) <= WindowInterop.DragThreshold().Width &&
+            Math.Abs(cursorAfter.Y - cursorBefore.Y) <= WindowInterop.DragThreshold().Height)
         {
             ToggleBubble();
             return;
@@ -319,14 +319,14 @@ public partial class CharacterWindow : Window
             (_animator as IOrientableCharacter)?.SetRunning(false);
             if (!_session.IsBusy) _animator.SetState(_restState);
         }
-        FensaRia.Windows.WindowInterop.MoveTo(_hwnd,
-            FensaRia.Core.Geometry.EdgeSnapper.Snap(Bounds, FensaRia.Windows.MonitorService.GetMonitors()));
+        WindowInterop.MoveTo(_hwnd,
+            EdgeSnapper.Snap(Bounds, MonitorService.GetMonitors()));
         SavePosition();
         _bubble?.Reposition();
     }
 
     /// <summary>Walks to a position beside a symbol and points at it.</summary>
-    public void WalkBeside(FensaRia.Core.Geometry.PixelRect target, FensaRia.Core.Geometry.MonitorInfo monitor)
+    public void WalkBeside(PixelRect target, MonitorInfo monitor)
     {
         Touch();
         var own = Bounds;
@@ -335,16 +335,16 @@ public partial class CharacterWindow : Window
 
         // A symbol already on our monitor and more or less in reach gets the character turned
         // towards it and one hand raised, no walking
-        var onSameMonitor = FensaRia.Core.Geometry.ScreenLayout.FindMonitor(own,
-            FensaRia.Windows.MonitorService.GetMonitors()).Bounds == monitor.Bounds;
+        var onSameMonitor = ScreenLayout.FindMonitor(own,
+            MonitorService.GetMonitors()).Bounds == monitor.Bounds;
         // A target on the same monitor, not overlapping the character and within 380
         // device-independent pixels, gets pointed at without walking, unless a walk is still under
         // way: a new walk then takes over, so the old one cannot point at its own target at the end.
         if (!_walking && onSameMonitor &&
-            !FensaRia.Core.Geometry.GuideLayout.Overlaps(own, target, margin) &&
+            !GuideLayout.Overlaps(own, target, margin) &&
             Distance(own.Center, target.Center) < monitor.ToPixels(380))
         {
-            Face(FensaRia.Core.Geometry.WalkPlanner.FacingTowards(own, target));
+            Face(WalkPlanner.FacingTowards(own, target));
             PointAt(target);
             if (!_session.IsBusy) _animator.SetState(CharacterState.Pointing);
             return;
@@ -354,10 +354,10 @@ public partial class CharacterWindow : Window
         // original home. An empty bounds leaves no home.
         _home ??= own.Width > 0 ? new PixelPoint(own.X, own.Y) : null;
         var size = new PixelSize(monitor.ToPixels(Width), monitor.ToPixels(Height));
-        var destination = FensaRia.Core.Geometry.GuideLayout.CharacterBeside(target, size, monitor.WorkArea, margin);
+        var destination = GuideLayout.CharacterBeside(target, size, monitor.WorkArea, margin);
         _ = WalkToAsync(destination, monitor, () =>
         {
-            Face(FensaRia.Core.Geometry.WalkPlanner.FacingTowards(Bounds, target));
+            Face(WalkPlanner.FacingTowards(Bounds, target));
             PointAt(target);
         });
     }
@@ -371,9 +371,9 @@ public partial class CharacterWindow : Window
         // walking.
         if (_home is not { } destination) { if (!_session.IsBusy && !_walking) _animator.SetState(CharacterState.Idle); return; }
         _home = null;
-        var monitor = FensaRia.Core.Geometry.ScreenLayout.FindMonitor(
+        var monitor = ScreenLayout.FindMonitor(
             new PixelRect(destination.X, destination.Y, Bounds.Width, Bounds.Height),
-            FensaRia.Windows.MonitorService.GetMonitors());
+            MonitorService.GetMonitors());
         _ = WalkToAsync(destination, monitor, () =>
         {
             if (_animator is IOrientableCharacter character) character.PointToward(null);
@@ -389,7 +389,7 @@ public partial class CharacterWindow : Window
         // 'then' or resetting the pose that the newer walk (or the drag) owns.
         var version = ++_walkVersion;
         var from = Bounds;
-        var monitors = FensaRia.Windows.MonitorService.GetMonitors();
+        var monitors = MonitorService.GetMonitors();
         var sameMonitor = ScreenLayout.FindMonitor(from, monitors).Bounds == monitor.Bounds;
         _walking = true;
         try
@@ -401,7 +401,7 @@ public partial class CharacterWindow : Window
                 // DPI changes between monitors; move once while invisible instead of walking at
                 // the wrong scale
                 await FadeAsync(0, 140);
-                FensaRia.Windows.WindowInterop.MoveTo(_hwnd, destination);
+                WindowInterop.MoveTo(_hwnd, destination);
                 await FadeAsync(1, 160);
                 return;
             }
@@ -430,7 +430,7 @@ public partial class CharacterWindow : Window
                 var fraction = duration == TimeSpan.Zero
                     ? 1
                     : (DateTime.UtcNow - started) / duration;
-                FensaRia.Windows.WindowInterop.MoveTo(_hwnd,
+                WindowInterop.MoveTo(_hwnd,
                     WalkPlanner.PositionAt(start, destination, fraction));
                 // The position is applied before this check so the last step lands exactly on the
                 // destination.
@@ -480,7 +480,7 @@ public partial class CharacterWindow : Window
     private void PointAt(PixelRect? target)
     {
         if (_animator is not IOrientableCharacter character) return;
-        if (target is not { } target_)
+        if (target is not { } rect)
         {
             character.PointToward(null);
             return;
@@ -489,7 +489,7 @@ public partial class CharacterWindow : Window
         var head = new PixelPoint(bounds.Center.X, bounds.Top + bounds.Height / 3);
         // In device pixels, the same space the cursor is read in
         character.PointToward(new System.Numerics.Vector2(
-            target_.Center.X - head.X, target_.Center.Y - head.Y));
+            rect.Center.X - head.X, rect.Center.Y - head.Y));
     }
 
     private static double Distance(PixelPoint a, PixelPoint b) =>
