@@ -10,7 +10,6 @@ using FensaRia.Core.AI;
 using FensaRia.Core.Chat;
 using FensaRia.Core.Guide;
 using FensaRia.Core.Text;
-using BetaTextDelta = Anthropic.Models.Beta.Messages.BetaTextDelta;
 
 namespace FensaRia.AI;
 
@@ -242,13 +241,13 @@ public sealed class ClaudeResponder : IAssistantResponder, IDisposable
         var messages = turns.Select((t, i) => ToMessage(t, i == cacheAt)).ToList();
 
         // Follow-up steps go to the step model when it differs; otherwise they run at low effort.
-        var followUpEffort = Effort.Medium;
+        var effort = Effort.Medium;
         // A follow-up switches to the step model only when one is given and it differs from the
         // main model. In every other follow-up, effort drops to Low. Non-follow-ups stay at
         // Medium.
         if (followUp && stepModel != null && stepModel != model)
             model = stepModel;
-        else if (followUp) followUpEffort = Effort.Low;
+        else if (followUp) effort = Effort.Low;
         var prompt = GuidePrompts.SystemPromptFor(doIt) + GuidePrompts.LanguageRule(hebrew);
         var parameters = new MessageCreateParams
         {
@@ -265,7 +264,7 @@ public sealed class ClaudeResponder : IAssistantResponder, IDisposable
                     CacheControl = new BetaCacheControlEphemeral()
                 }
             },
-            OutputConfig = new BetaOutputConfig { Effort = followUpEffort },
+            OutputConfig = new BetaOutputConfig { Effort = effort },
             Messages = messages
         };
 
