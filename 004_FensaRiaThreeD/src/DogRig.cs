@@ -30,14 +30,14 @@ public static partial class DogRig
     public const string Tail2 = "Tail2";
     public const string Tail3 = "Tail3";
 
+    /// <summary>
+    /// Example: Leg(true, true, 1) gives "F1L".
+    /// </summary>
     /// <param name="front">Forelimb or hindlimb.</param>
     /// <param name="left">Left or right, taken from the animal's own point of view.</param>
     /// <param name="part">1 is the shoulder or hip, 3 the foot.</param>
     public static string Leg(bool front, bool left, int part) => $"{(front ? "F" : "H")}{part}{(left ? "L" : "R")}";
 
-    /// <summary>
-    /// Example: Leg(true, true, 1) gives "F1L".
-    /// </summary>
     public static SkinnedModel Load(string path)
     {
         var file = ModelRoot.Load(path);
@@ -141,20 +141,20 @@ public static partial class DogRig
         // Only the top 12% of the height is sampled; the mean Z of those vertices decides which
         // end is the front.
         var cut = max.Y - (max.Y - min.Y) * 0.12f;
-        var widthAtTail = 0f;
-        var tailVertices = 0;
+        var topZSum = 0f;
+        var topVertices = 0;
         for (var i = 0; i < positions.Length; i++)
         {
             if (positions[i].Y > cut)
             {
-                widthAtTail += positions[i].Z;
-                tailVertices++;
+                topZSum += positions[i].Z;
+                topVertices++;
             }
         }
 
         // The count check avoids dividing by zero on a flat mesh; when the top sits behind the
         // middle of Z, the model is turned 180 degrees about Y.
-        if (tailVertices > 0 && widthAtTail / tailVertices < (min.Z + max.Z) / 2f)
+        if (topVertices > 0 && topZSum / topVertices < (min.Z + max.Z) / 2f)
         {
             for (var i = 0; i < positions.Length; i++)
             {
@@ -226,27 +226,27 @@ public static partial class DogRig
 
         // How high the body runs between the legs, and how far out the head reaches near
         // its top.
-        float tip = 0;
-        var minTip = float.MaxValue;
-        var maxZ = 0f;
+        float trunkTop = 0;
+        var trunkBottom = float.MaxValue;
+        var headHalfWidth = 0f;
         foreach (var p in positions)
         {
             // The trunk is sampled between the hips and the chest, away from both pairs of legs.
-            // tip starts at 0 because the floor is at Y = 0.
+            // trunkTop starts at 0 because the floor is at Y = 0.
             if (p.Z > hindAlong + 0.2f * length && p.Z < frontAlong - 0.08f * length)
             {
-                tip = MathF.Max(tip, p.Y);
-                minTip = MathF.Min(minTip, p.Y);
+                trunkTop = MathF.Max(trunkTop, p.Y);
+                trunkBottom = MathF.Min(trunkBottom, p.Y);
             }
-            // Despite its name, maxZ holds the greatest |X| of the high vertices ahead of the
+            // headHalfWidth holds the greatest |X| of the high vertices ahead of the
             // front legs. That sets the ear spread at 80% of it.
             if (p.Z > frontAlong + 0.1f * length && p.Y > 0.7f * height)
-                maxZ = MathF.Max(maxZ, MathF.Abs(p.X));
+                headHalfWidth = MathF.Max(headHalfWidth, MathF.Abs(p.X));
         }
 
         // The spine runs inside the trunk, most of the way up its measured height.
-        var spine = minTip + 0.62f * (tip - minTip);
-        var earSpread = maxZ * 0.8f;
+        var spine = trunkBottom + 0.62f * (trunkTop - trunkBottom);
+        var earSpread = headHalfWidth * 0.8f;
 
         // Stations along the body for the ears, the hips and the tail.
         var ears = frontAlong + 0.15f * length;
@@ -271,34 +271,29 @@ public static partial class DogRig
                 To(ears - 0.01f * length, 0.68f * height, -earSpread * 1.15f), -1, Zone.Ear),
 
             // The tail hangs from the back of the hips in three bones.
-            new(Tail1, Hips, To(tail + 0.01f * length, tip * 0.9f),
+            new(Tail1, Hips, To(tail + 0.01f * length, trunkTop * 0.9f),
                 To(tail, 0.49f * height), Zone: Zone.Tail),
             new(Tail2, Tail1, To(tail, 0.49f * height), To(tail, 0.33f * height), Zone: Zone.Tail),
             new(Tail3, Tail2, To(tail, 0.33f * height), To(tail, 0.17f * height), Zone: Zone.Tail),
         };
 
-        var hind = hindAlong;
-        var front = frontAlong;
-        var hindSide = hindSpread;
-        var frontSide = frontSpread;
-
         // sign puts left bones at +X and right bones at -X, the same convention the ears use.
         foreach (var left in new[] { true, false })
         {
             var sign = left ? +1 : -1;
-            bones.Add(new(Leg(front: true, left, 1), Chest, To(front + 0.015f * length, 0.545f * height, sign * frontSide),
-                To(front, 0.355f * height, sign * frontSide), sign, Zone.Leg));
+            bones.Add(new(Leg(front: true, left, 1), Chest, To(frontAlong + 0.015f * length, 0.545f * height, sign * frontSpread),
+                To(frontAlong, 0.355f * height, sign * frontSpread), sign, Zone.Leg));
             bones.Add(new(Leg(front: true, left, 2), Leg(front: true, left, 1),
-                To(front, 0.355f * height, sign * frontSide), To(front, 0.095f * height, sign * frontSide), sign, Zone.Leg));
+                To(frontAlong, 0.355f * height, sign * frontSpread), To(frontAlong, 0.095f * height, sign * frontSpread), sign, Zone.Leg));
             bones.Add(new(Leg(front: true, left, 3), Leg(front: true, left, 2),
-                To(front, 0.095f * height, sign * frontSide), To(front + 0.058f * length, 0f, sign * frontSide), sign, Zone.Leg));
+                To(frontAlong, 0.095f * height, sign * frontSpread), To(frontAlong + 0.058f * length, 0f, sign * frontSpread), sign, Zone.Leg));
 
-            bones.Add(new(Leg(front: false, left, 1), Hips, To(hind + 0.07f * length, 0.545f * height, sign * hindSide),
-                To(hind + 0.1f * length, 0.34f * height, sign * hindSide), sign, Zone.Leg));
+            bones.Add(new(Leg(front: false, left, 1), Hips, To(hindAlong + 0.07f * length, 0.545f * height, sign * hindSpread),
+                To(hindAlong + 0.1f * length, 0.34f * height, sign * hindSpread), sign, Zone.Leg));
             bones.Add(new(Leg(front: false, left, 2), Leg(front: false, left, 1),
-                To(hind + 0.1f * length, 0.34f * height, sign * hindSide), To(hind, 0.15f * height, sign * hindSide), sign, Zone.Leg));
+                To(hindAlong + 0.1f * length, 0.34f * height, sign * hindSpread), To(hindAlong, 0.15f * height, sign * hindSpread), sign, Zone.Leg));
             bones.Add(new(Leg(front: false, left, 3), Leg(front: false, left, 2),
-                To(hind, 0.15f * height, sign * hindSide), To(hind + 0.065f * length, 0f, sign * hindSide), sign, Zone.Leg));
+                To(hindAlong, 0.15f * height, sign * hindSpread), To(hindAlong + 0.065f * length, 0f, sign * hindSpread), sign, Zone.Leg));
         }
 
         return bones;
@@ -331,19 +326,19 @@ public static partial class DogRig
             var ear = bones.Find(b => b.Name is EarL or EarR && Math.Sign(b.Side) == Math.Sign(p.X)
                 && p.Y > b.Start.Y && DistanceToSegment(p, b.Start, b.End) < 0.1f * length);
 
-            float? fallbackSource = null;
-            var fallbackRank = -1;
-            var fallback = -1;
+            float? chosenDistance = null;
+            var chosenRank = -1;
+            var chosen = -1;
 
             if (ear is not null)
             {
-                fallback = bones.IndexOf(ear);
-                fallbackRank = 0;
+                chosen = bones.IndexOf(ear);
+                chosenRank = 0;
             }
             else if (p.Z + p.Y > headStart.Z + headStart.Y)
             {
-                fallback = bones.FindIndex(b => b.Name == Head);
-                fallbackRank = 0;
+                chosen = bones.FindIndex(b => b.Name == Head);
+                chosenRank = 0;
             }
             else
             {
@@ -389,54 +384,54 @@ public static partial class DogRig
 
                     // Ties (and near-ties between overlapping legs) keep the earlier chain
                     // member, which is the parent by construction.
-                    if (distance >= (fallbackSource ?? float.PositiveInfinity))
+                    if (distance >= (chosenDistance ?? float.PositiveInfinity))
                         continue;
 
-                    fallback = j;
-                    fallbackRank = rank;
-                    fallbackSource = distance;
+                    chosen = j;
+                    chosenRank = rank;
+                    chosenDistance = distance;
                 }
             }
 
             // The partner for blending is always the chosen bone's parent. Root has no parent, so
             // a Root point gets an infinite second distance and no blend.
-            var second = bones.Find(b => b.Name == bones[fallback].Parent);
-            float secondDistance;
+            var second = bones.Find(b => b.Name == bones[chosen].Parent);
+            float parentDistance;
             if (second is null)
             {
-                secondDistance = float.PositiveInfinity;
+                parentDistance = float.PositiveInfinity;
             }
-            else if (bones[fallback].Zone == Zone.Leg)
+            else if (bones[chosen].Zone == Zone.Leg)
             {
-                secondDistance = DistanceToSegment(p, second.Start, second.End);
+                parentDistance = DistanceToSegment(p, second.Start, second.End);
             }
             else
             {
                 var parent = bones.Find(x => x.Name == second.Parent) ?? second;
-                secondDistance = MathF.Min(DistanceToSegment(p, second.Start, second.End),
+                parentDistance = MathF.Min(DistanceToSegment(p, second.Start, second.End),
                                            DistanceToSegment(p, parent.Start, parent.End));
             }
 
-            int firstIndex = fallback, secondIndex = second is null ? fallback : bones.IndexOf(second);
-            float firstDistance = fallbackSource ?? 0f, secondSource = secondDistance;
+            int firstIndex = chosen, secondIndex = second is null ? chosen : bones.IndexOf(second);
+            float firstDistance = chosenDistance ?? 0f, secondDistance = parentDistance;
             // The 1e-5 margin stops float noise from swapping the pair. After a swap the nearer
             // bone takes the first slot.
-            if (secondDistance + 1e-5f < firstDistance)
+            if (parentDistance + 1e-5f < firstDistance)
             {
                 firstIndex = bones.IndexOf(second!);
-                secondIndex = fallback;
-                (firstDistance, secondSource) = (secondDistance, firstDistance);
+                secondIndex = chosen;
+                (firstDistance, secondDistance) = (parentDistance, firstDistance);
             }
 
             var final = Vector4.UnitX;
             // This blend only applies while the second bone is at most blend farther than the
             // first; otherwise the first bone takes everything.
-            if (blend > 0 && float.IsFinite(secondSource) && secondSource <= firstDistance + blend)
+            if (blend > 0 && float.IsFinite(secondDistance) && secondDistance <= firstDistance + blend)
             {
                 // df runs from 0 to 1 across a band of 2 * blend. With equal distances df = 0.5.
                 // When the second bone is farther by the full blend, df = 0 and the first bone
                 // takes everything.
-                var df = Math.Clamp((firstDistance - secondSource + blend) / (2 * blend), 0f, 1f);
+                var df = Math.Clamp((firstDistance - secondDistance + blend) / (2 * blend), 0f, 1f);
                 final = new Vector4(1 - df, df, 0, 0);
             }
 

@@ -17,10 +17,10 @@ public static class MeshSimplifier
         if (model.Positions.Length <= targetVertices || targetVertices < 16) return model;
 
         var size = model.BoundsMax - model.BoundsMin;
-        var diagonal = MathF.Max(size.X, MathF.Max(size.Y, size.Z));
+        var longestSide = MathF.Max(size.X, MathF.Max(size.Y, size.Z));
         // Written as a negated comparison so a NaN extent, from empty or non-finite positions,
         // also returns the model unchanged.
-        if (!(diagonal > 0f)) return model;
+        if (!(longestSide > 0f)) return model;
 
         // Vertices weighted onto a listed node. Done once, against the original mesh.
         var detailJoints = new HashSet<int>();
@@ -51,18 +51,18 @@ public static class MeshSimplifier
         // quarter of it down to 1/1024 of it.
         var hiRes = 1024;
         int[]? best = null;
-        int[]? representative = null;
+        int[]? positionCell = null;
         var bestCount = 0;
         while (loRes <= hiRes)
         {
             var resolution = (loRes + hiRes) / 2;
-            var cells = Cluster(model, detail, diagonal / resolution, out var count, out var cellOf);
+            var cells = Cluster(model, detail, longestSide / resolution, out var count, out var cellOf);
             // A larger resolution gives smaller cells and normally more clusters, so fitting moves
             // the search finer and overflowing moves it coarser.
             if (count <= targetVertices)
             {
                 best = cells;
-                representative = cellOf;
+                positionCell = cellOf;
                 bestCount = count;
                 loRes = resolution + 1;
             }
@@ -70,69 +70,69 @@ public static class MeshSimplifier
         }
         // Null when even resolution 4 gives more output vertices than the target; the model is
         // then returned as it is.
-        if (best == null || representative == null) return model;
+        if (best == null || positionCell == null) return model;
 
         // Where each cell really sits: the average of its vertices. The one nearest that
         // point stands in for everything in the cell.
         var cellCount = 0;
         // Position cells are numbered densely from zero, so this equals the number of position
         // cells.
-        foreach (var c in representative) cellCount = Math.Max(cellCount, c + 1);
+        foreach (var c in positionCell) cellCount = Math.Max(cellCount, c + 1);
 
         var sum = new Vector3[cellCount];
         var cellSizes = new int[cellCount];
         for (var i = 0; i < best.Length; i++)
         {
-            sum[representative[i]] += model.Positions[i];
-            cellSizes[representative[i]]++;
+            sum[positionCell[i]] += model.Positions[i];
+            cellSizes[positionCell[i]]++;
         }
 
-        var cellOfPiece = new int[cellCount];
+        var representativeOf = new int[cellCount];
         var bestDistance = new float[cellCount];
-        Array.Fill(cellOfPiece, -1);
+        Array.Fill(representativeOf, -1);
         for (var i = 0; i < best.Length; i++)
         {
-            var c = representative[i];
+            var c = positionCell[i];
             // The squared distance to the cell's mean position picks the vertex that stands in for
             // the cell; ties keep the earliest vertex.
             var distance = Vector3.DistanceSquared(model.Positions[i], sum[c] / cellSizes[c]);
-            if (cellOfPiece[c] < 0 || distance < bestDistance[c])
+            if (representativeOf[c] < 0 || distance < bestDistance[c])
             {
-                cellOfPiece[c] = i;
+                representativeOf[c] = i;
                 bestDistance[c] = distance;
             }
         }
 
-        var pieceOf = new int[bestCount];
-        var cellPositions = new int[bestCount];
-        Array.Fill(pieceOf, -1);
+        var firstVertexOf = new int[bestCount];
+        var representativeOfOutput = new int[bestCount];
+        Array.Fill(firstVertexOf, -1);
 
         for (var i = 0; i < best.Length; i++)
         {
             // The first vertex reaching each output vertex supplies its texture coordinate, while
             // its position, joints and weights come from the shared position-cell representative.
-            if (pieceOf[best[i]] < 0)
+            if (firstVertexOf[best[i]] < 0)
             {
-                pieceOf[best[i]] = i;
-                cellPositions[best[i]] = cellOfPiece[representative[i]];
+                firstVertexOf[best[i]] = i;
+                representativeOfOutput[best[i]] = representativeOf[positionCell[i]];
             }
         }
 
         // A cell's normal is the sum of the normals of every original vertex inside it,
         // normalised.
         var cellNormalSum = new Vector3[cellCount];
-        for (var i = 0; i < representative.Length; i++)
-            cellNormalSum[representative[i]] += model.Normals[i];
+        for (var i = 0; i < positionCell.Length; i++)
+            cellNormalSum[positionCell[i]] += model.Normals[i];
 
         var normals = new Vector3[bestCount];
         for (var i = 0; i < bestCount; i++)
         {
-            var summed = cellNormalSum[representative[pieceOf[i]]];
+            var summed = cellNormalSum[positionCell[firstVertexOf[i]]];
             // Opposing normals can cancel to nearly zero; the first vertex's own normal is then
             // used instead of normalising a zero vector.
             normals[i] = summed.LengthSquared() > 1e-12f
                 ? Vector3.Normalize(summed)
-                : model.Normals[pieceOf[i]];
+                : model.Normals[firstVertexOf[i]];
         }
 
         var indices = new List<int>(model.Indices.Length / 2);
@@ -160,11 +160,11 @@ public static class MeshSimplifier
         // new mesh stays inside them.
         return new SkinnedModel
         {
-            Positions = Pick(model.Positions, cellPositions),
+            Positions = Pick(model.Positions, representativeOfOutput),
             Normals = normals,
-            TexCoords = Pick(model.TexCoords, pieceOf),
-            Joints = Pick(model.Joints, cellPositions),
-            Weights = Pick(model.Weights, cellPositions),
+            TexCoords = Pick(model.TexCoords, firstVertexOf),
+            Joints = Pick(model.Joints, representativeOfOutput),
+            Weights = Pick(model.Weights, representativeOfOutput),
             Indices = indices.ToArray(),
             Nodes = model.Nodes,
             SkinJoints = model.SkinJoints,

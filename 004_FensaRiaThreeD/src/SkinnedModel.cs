@@ -90,10 +90,10 @@ public sealed class SkinnedModel
             bindMatrices[j] = bind;
         }
 
-        byte[]? pngBytes = null;
+        byte[]? baseColorImage = null;
         var baseColor = primitive.Material?.FindChannel("BaseColor")?.Texture?.PrimaryImage;
         // The embedded image bytes are kept as stored, in whatever image format the file holds.
-        if (baseColor != null) pngBytes = baseColor.Content.Content.ToArray();
+        if (baseColor != null) baseColorImage = baseColor.Content.Content.ToArray();
 
         var min = new Vector3(float.MaxValue);
         var max = new Vector3(float.MinValue);
@@ -110,7 +110,7 @@ public sealed class SkinnedModel
             Joints = joints, Weights = weights, Nodes = nodes,
             SkinJoints = skinJoints, InverseBindMatrices = bindMatrices,
             Clips = ReadClips(root, name => byName.TryGetValue(name, out var i) ? i : -1),
-            BaseColorImage = pngBytes, BoundsMin = min, BoundsMax = max,
+            BaseColorImage = baseColorImage, BoundsMin = min, BoundsMax = max,
         };
     }
 

@@ -21,7 +21,7 @@ public static class Skinning
         const int Grain = 4096;
         Parallel.For(0, (pos.Length + Grain - 1) / Grain, c =>
         {
-            int end = System.Math.Min(pos.Length, (c + 1) * Grain);
+            int end = Math.Min(pos.Length, (c + 1) * Grain);
             for (int i = c * Grain; i < end; i++)
             {
                 var w = wgt[i];
