@@ -5,8 +5,7 @@ namespace FensaRia.Core.Geometry;
 
 /// <summary>
 /// Magnetic edges: a window released within a few DIPs of a work-area edge lands flush
-/// against it rather than a hair proud — "settles without visible fuss, it just feels right
-/// when you let go".
+/// against it rather than a hair proud.
 /// </summary>
 public static class EdgeSnapper
 {

@@ -3,7 +3,7 @@ using System.Linq;
 namespace FensaRia.Core.Geometry;
 
 /// <summary>
-/// Where the character stands "on a guide-appropriate part" of the screen — spatially near the
+/// Where the character stands on the screen while it guides — spatially near the
 /// target (right beside it, clear of it), but not soaking up attention while it does so. Not
 /// on top of the thing being pointed at, and not in the middle of the monitor either.
 /// </summary>

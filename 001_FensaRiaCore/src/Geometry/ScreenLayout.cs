@@ -47,11 +47,11 @@ public static class ScreenLayout
         foreach (MonitorInfo monitor in monitors)
         {
             long area = rect.Intersect(monitor.Bounds).Area;
-            if (area > bestArea || (area == 0 && bestArea == 0 && Distance(rect.Center, monitor.Bounds) < bestDistance))
+            if (area > bestArea || (area == 0 && bestArea == 0 && SquaredDistance(rect.Center, monitor.Bounds) < bestDistance))
             {
                 best = monitor;
                 bestArea = area;
-                bestDistance = Distance(rect.Center, monitor.Bounds);
+                bestDistance = SquaredDistance(rect.Center, monitor.Bounds);
             }
         }
         return best;
@@ -72,7 +72,7 @@ public static class ScreenLayout
     }
 
     /// <summary>Squared distance from a point to the nearest point of a rect.</summary>
-    private static long Distance(PixelPoint p, PixelRect r)
+    private static long SquaredDistance(PixelPoint p, PixelRect r)
     {
         long dx = Math.Max(Math.Max(r.Left - p.X, 0), p.X - (r.Right - 1));
         long dy = Math.Max(Math.Max(r.Top - p.Y, 0), p.Y - (r.Bottom - 1));

@@ -19,11 +19,11 @@ public sealed class GuideTracker
 
 	public bool IsActive => Status != GuideStatus.Idle;
 
-	// STUCK PREVENTION: number of consecutive ask-type steps (wait/point) ending on the same screen
+	// Number of consecutive ask-type steps (wait/point) ending on the same screen
 	// with the same target. Resets when a different kind of step is reached or cleared.
 	public int SameAsk { get; private set; }
 
-	/// <summary>STUCK PREVENTION: true when the model asks the same way for the second time in a row.
+	/// <summary>True when the model asks the same way for the second time in a row.
 	/// After that a page change no longer starts another automatic turn - the user gets the model's
 	/// own words and the hint panel instead of a spiral of identical questions.</summary>
 	public bool IsStuck => SameAsk >= 2;

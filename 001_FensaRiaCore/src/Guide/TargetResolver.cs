@@ -7,13 +7,12 @@ using FensaRia.Core.Screen;
 namespace FensaRia.Core.Guide;
 
 /// <summary>
-/// Picks up where the guide plan's trailing "resolver" stage hands off: it turns a
-/// <see cref="StepTarget"/> — one of several model-made shapes — into a concrete target the
+/// Turns a <see cref="StepTarget"/> — one of several model-made shapes — into a concrete target the
 /// overlay can point at, and says plainly why it could not when there isn't one.
 ///
-/// <para>Resolution order follows SPEC-PROTOCOL.md: an <c>elementId</c> wins, because the
+/// <para>Resolution order: an <c>elementId</c> wins, because the
 /// automation tree knows exactly where that element is; the raw <c>box</c> is projected
-/// through the frame's letterbox (see <see cref="Ai.CapturedFrame.ToPhysical"/>) and,
+/// through the frame's letterbox (see <see cref="ImageFrame.ToPhysical"/>) and,
 /// where it can be, resolved against the on-screen element it overlaps most. A box that
 /// matches nothing at all is still a valid target — the model can point at a menu that
 /// hasn't opened yet, or at reality that has drifted since capture — and it is never just
@@ -22,7 +21,7 @@ namespace FensaRia.Core.Guide;
 public static class TargetResolver
 {
     /// <summary>
-    /// "Overlaps the same element most" (SPEC-OVERLAY.md) starts here, and nothing resolves
+    /// "Overlaps the same element most" starts here, and nothing resolves
     /// below it.
     /// </summary>
     public const double SnapIoU = 0.5;
