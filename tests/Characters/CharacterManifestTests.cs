@@ -15,7 +15,7 @@ public class CharacterManifestTests
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "FensaRia.sln"))) dir = dir.Parent!;
-        var pack = Path.Combine(dir.FullName, "003_FensaRiaApp", "characters", "puppy");
+        var pack = Path.Combine(dir.FullName, "FensaRia.App", "characters", "puppy");
 
         var manifest = CharacterManifest.Parse(File.ReadAllText(Path.Combine(pack, "character.json")));
 
